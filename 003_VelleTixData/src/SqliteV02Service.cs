@@ -153,13 +153,13 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
     private static CheckoutQuote BuildQuote(WorkOrderDraft draft, CheckoutOptions options)
     {
         var lines = draft
-            .Lines.Where(l => l.Category != WorkLineCategory.TextOnly)
-            .Select(l => new ChargeLine(l.Category, LineTotal(l)));
-        // Text-only lines are never charge lines. The totals of the approved ones are added to the
+            .Lines.Where(l => l.Category != WorkLineCategory.Discount)
+            .Select(l => new ChargeLine(LineTotal(l), l.AdditionId is not null, Approved(draft, l)));
+        // Discount lines are never charge lines. The totals of the approved ones are added to the
         // order discount passed to CheckoutPricing.Calculate, and the sum is checked so an
         // overflow throws.
         return CheckoutPricing.Calculate(lines, checked(draft.OrderDiscountMinor + draft.Lines.Where(
-            l => l.Category == WorkLineCategory.TextOnly && Approved(draft, l))
+            l => l.Category == WorkLineCategory.Discount && Approved(draft, l))
             .Aggregate(0L, (sum, l) => checked(sum + LineTotal(l)))), options);
     }
 
@@ -727,7 +727,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
             // Outsourced lines that carry a vendor name are linked to the first vendor with that
             // trimmed name, and the vendor is created if none exists. Other lines keep VendorId as
             // given.
-            if (l.Category == WorkLineCategory.Outsourced && !string.IsNullOrWhiteSpace(l.VendorName))
+            if (l.Category == WorkLineCategory.Outsource && !string.IsNullOrWhiteSpace(l.VendorName))
             {
                 using var cVendor = Cmd(
                     db,
@@ -868,9 +868,9 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
         WorkOrderTransitions.Move(expected, next);
         using var db = OpenV02();
         using var tx = db.BeginTransaction();
-        // Paid needs a receivable with nothing due. A missing receivable fails this check too.
+        // Settled needs a receivable with nothing due. A missing receivable fails this check too.
         if (
-            next == WorkOrderStatus.Paid
+            next == WorkOrderStatus.Settled
             && Scalar(
                 db,
                 tx,
@@ -882,12 +882,12 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
             throw new InvalidOperationException("應收未清");
         }
 
-        // The legacy status column gets a mapped name for Delivered, Canceled and Archived, and
-        // the workflow name for every other status.
+        // The legacy status column gets a mapped name for AwaitingCheckout, Cancelled and
+        // Accepted, and the workflow name for every other status.
         var legacy =
-            next == WorkOrderStatus.Delivered ? "Completed"
-            : next == WorkOrderStatus.Canceled ? "Void"
-            : next == WorkOrderStatus.Archived ? "Estimate"
+            next == WorkOrderStatus.AwaitingCheckout ? "Completed"
+            : next == WorkOrderStatus.Cancelled ? "Void"
+            : next == WorkOrderStatus.Accepted ? "Estimate"
             : next.ToString();
         // The update runs only if the status is still the expected one. Zero rows means the order
         // is missing or was moved by someone else.
