@@ -40,7 +40,7 @@ public static class A4DocumentRenderer
                 }
                 switch (row.Kind)
                 {
-                    case PrintRowKind.Item or PrintRowKind.Function:
+                    case PrintRowKind.Detail or PrintRowKind.TableHeader:
                         // Cell order must match the ColumnWidths indices; fewer than five widths
                         // throws.
                         string[] cells = [row.Category, row.Text, row.Quantity, row.UnitPrice, row.Amount];
