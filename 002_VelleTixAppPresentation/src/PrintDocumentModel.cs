@@ -44,7 +44,7 @@ public sealed record PrintDocumentModel(string Title,string ShopHeader,string Co
             if(needed<=capacity-1&&pages[^1].Count+needed>capacity)CarryHeader();
             for(var row=0;row<needed;row++){string Cell(int column)=>row<wrapped[column].Length?wrapped[column][row]:"";Add(new(Cell(1),Cell(2),Cell(3),Cell(4),false,Cell(0),PrintRowKind.Detail));}}
         foreach(var addition in draft.Additions)Text($"加修 #{addition.Id}：{addition.Title}；原因：{addition.Reason}；"+(addition.Accepted?$"已同意／{addition.CustomerName}／{addition.ConsentMethod}／{addition.AcceptedAt?.ToOffset(TimeSpan.FromHours(8)):yyyy/MM/dd HH:mm zzz}":"未同意，不併入結帳"));
-        foreach(var category in new[]{WorkLineCategory.Labor,WorkLineCategory.Part,WorkLineCategory.Consumable,WorkLineCategory.Sublet,WorkLineCategory.Other}){var subtotal=model.Lines.Where((_,index)=>approved[index].Category==category).Sum(l=>l.TotalMinor);Text(UiText.Category(category)+"小計："+UiText.Money(subtotal));}
+        foreach(var category in new[]{WorkLineCategory.Labor,WorkLineCategory.Part,WorkLineCategory.Consumable,WorkLineCategory.Outsource,WorkLineCategory.Disposal}){var subtotal=model.Lines.Where((_,index)=>approved[index].Category==category).Sum(l=>l.TotalMinor);Text(UiText.Category(category)+"小計："+UiText.Money(subtotal));}
         Text("費用小計："+UiText.Money(checkout.SubtotalMinor)+"\u3000折扣："+UiText.Money(checkout.DiscountMinor));
         Text($"折後現金基價：{UiText.Money(checkout.BaseMinor)}\u3000稅額（{checkout.TaxRate:P0}）：{UiText.Money(checkout.TaxMinor)}");
         if(checkout.CardSurchargeApplied)Text($"刷卡加成（{checkout.CardRate:P2}）：{UiText.Money(checkout.CardSurchargeMinor)}");

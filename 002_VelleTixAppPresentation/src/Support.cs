@@ -30,13 +30,13 @@ public static class UiText
     {
         return status switch
         {
-            WorkOrderStatus.Estimating => "估價中",
-            WorkOrderStatus.ConsentReceived => "客人已同意",
-            WorkOrderStatus.InRepair => "施工中",
-            WorkOrderStatus.ReadyToClose => "待結帳／交車",
-            WorkOrderStatus.Paid => "已付清",
-            WorkOrderStatus.Voided or WorkOrderStatus.Canceled => "已取消",
-            WorkOrderStatus.PendingLegacy => "匯入待確認",
+            WorkOrderStatus.Estimate => "估價中",
+            WorkOrderStatus.Accepted => "客人已同意",
+            WorkOrderStatus.InProgress => "施工中",
+            WorkOrderStatus.AwaitingCheckout => "待結帳／交車",
+            WorkOrderStatus.Settled => "已付清",
+            WorkOrderStatus.Void or WorkOrderStatus.Cancelled => "已取消",
+            WorkOrderStatus.ImportReview => "匯入待確認",
             _ => "歷史狀態"
         };
     }
@@ -47,9 +47,9 @@ public static class UiText
         {
             WorkLineCategory.Labor => "工資",
             WorkLineCategory.Part => "零件",
-            WorkLineCategory.Fluid => "油液耗材",
-            WorkLineCategory.Environment => "環保處理費",
-            WorkLineCategory.Outsourced => "外包",
+            WorkLineCategory.Consumable => "油液耗材",
+            WorkLineCategory.Disposal => "環保處理費",
+            WorkLineCategory.Outsource => "外包",
             _ => "折扣"
         };
     }
@@ -146,7 +146,7 @@ public sealed class LineEditor : Observable
 
     /// <summary>工單明細之計價種類，供類別選單繫結。</summary>
     public static IReadOnlyList<WorkLineCategory> Categories { get; } =
-        [WorkLineCategory.Labor, WorkLineCategory.Part, WorkLineCategory.Fluid, WorkLineCategory.Environment, WorkLineCategory.Outsourced];
+        [WorkLineCategory.Labor, WorkLineCategory.Part, WorkLineCategory.Consumable, WorkLineCategory.Disposal, WorkLineCategory.Outsource];
 
     public WorkLineDraft ToDraft()
     {
@@ -154,7 +154,7 @@ public sealed class LineEditor : Observable
         {
             throw new ArgumentException("請輸入維修項目或零件名稱");
         }
-        if (Category == WorkLineCategory.Outsourced && string.IsNullOrWhiteSpace(Vendor))
+        if (Category == WorkLineCategory.Outsource && string.IsNullOrWhiteSpace(Vendor))
         {
             throw new ArgumentException("外包請輸入廠商名稱");
         }
@@ -174,12 +174,12 @@ public sealed class LineEditor : Observable
             Pricing.ToScaledQuantity(Quantity),
             Pricing.ToMinor(Price),
             Pricing.ToMinor(LineDiscount),
-            Category == WorkLineCategory.Labor ? (Hourly ? LaborPriceMode.Hourly : LaborPriceMode.Total) : null,
+            Category == WorkLineCategory.Labor ? (Hourly ? LaborPriceMode.Hourly : LaborPriceMode.Fixed) : null,
             Minutes,
             Pricing.ToMinor(HourlyRate),
             VendorId,
             AdditionId,
-            Category == WorkLineCategory.Outsourced ? Vendor.Trim() : null);
+            Category == WorkLineCategory.Outsource ? Vendor.Trim() : null);
     }
 
     public static LineEditor From(WorkLineDraft line)

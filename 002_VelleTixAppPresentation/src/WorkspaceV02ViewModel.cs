@@ -92,7 +92,7 @@ public sealed partial class WorkspaceV02ViewModel : Observable
             }, () => partsPage * 30 < partsTotal);
         AddCatalogCommand = Command(() => AddCatalogAsync(), () => Editable && SelectedCatalogItem is not null);
         AddCatalogWithPartsCommand = Command(AddCatalogWithPartsAsync, () => Editable && SelectedCatalogItem is not null);
-        PayCommand = Command(() => PayAsync(), () => CurrentOrder?.Status == WorkOrderStatus.ReadyToPay && SelectedQuote is not null && !dirty);
+        PayCommand = Command(() => PayAsync(), () => CurrentOrder?.Status == WorkOrderStatus.AwaitingCheckout && SelectedQuote is not null && !dirty);
         PrintCommand = Command(() => PreparePrintAsync(), () => CurrentOrder is not null);
         SaveSettingsCommand = Command(() => SaveSettingsAsync());
         DrillImportCommand = Command(() => DrillImportAsync(), () => !string.IsNullOrWhiteSpace(ImportFolder));
@@ -409,21 +409,24 @@ public sealed partial class WorkspaceV02ViewModel : Observable
         }
     }
     public string StatusText => CurrentOrder is null ? "尚未儲存" : $"{UiText.Status(CurrentOrder.Status)} · 修訂 {CurrentOrder.Revision}";
+    /// <summary>A new order, or a stored one with no payment that has not ended, may be edited.</summary>
+    public bool Editable => draftVehicleId is not null && (CurrentOrder is null || CurrentOrder.Payments.Count == 0
+        && CurrentOrder.Status is not (WorkOrderStatus.Settled or WorkOrderStatus.Cancelled or WorkOrderStatus.Void));
     public WorkOrderStatus? NextStatus => CurrentOrder?.Status switch
     {
-        WorkOrderStatus.Estimate => WorkOrderStatus.Approved,
-        WorkOrderStatus.Approved => WorkOrderStatus.InProgress,
-        WorkOrderStatus.InProgress => WorkOrderStatus.ReadyToPay,
-        WorkOrderStatus.ReadyToPay => WorkOrderStatus.Completed,
-        WorkOrderStatus.Imported => WorkOrderStatus.Estimate,
+        WorkOrderStatus.Estimate => WorkOrderStatus.Accepted,
+        WorkOrderStatus.Accepted => WorkOrderStatus.InProgress,
+        WorkOrderStatus.InProgress => WorkOrderStatus.AwaitingCheckout,
+        WorkOrderStatus.AwaitingCheckout => WorkOrderStatus.Settled,
+        WorkOrderStatus.ImportReview => WorkOrderStatus.Estimate,
         _ => null
     };
     public string NextActionText => NextStatus switch
     {
-        WorkOrderStatus.Approved => "客人同意，轉工單",
+        WorkOrderStatus.Accepted => "客人同意，轉工單",
         WorkOrderStatus.InProgress => "開始施工",
-        WorkOrderStatus.ReadyToPay => "完工，待結帳",
-        WorkOrderStatus.Completed => "已付清，完成交車",
+        WorkOrderStatus.AwaitingCheckout => "完工，待結帳",
+        WorkOrderStatus.Settled => "已付清，完成交車",
         WorkOrderStatus.Estimate => "確認來源，轉估價",
         _ => "流程已完成"
     };
@@ -655,14 +658,14 @@ public sealed partial class WorkspaceV02ViewModel : Observable
         Replace(Reminders, (await storage.GetRemindersAsync())
             .Where(r => r.DueDate is not { } date || date <= today.AddDays(ReminderDays) || ReminderGrouping.MileageDue(r))
             .Select(r => new ReminderView(r)));
-        var recent = await service.SearchWorkOrdersAsync(orderPage);
+        var recent = await service.SearchWorkOrdersAsync(orderPage, 100);
         orderTotal = recent.TotalCount;
         Notify(nameof(OrderPageStatus));
         Replace(Orders, recent.Items.Select(x => new HistoryOrder(x.Order, x.Plate)));
         var deliveries = await service.GetTodayDeliveryOrdersAsync(today);
         Replace(DeliveryOrders, deliveries.Select(r => new HistoryOrder(r.Order, r.Plate, r.Order.TotalMinor != 0)));
         // Unpaid orders are taken from the page of Orders just loaded, not from all work orders.
-        Replace(UnpaidOrders, Orders.Where(r => r.Source.DueMinor > 0 && r.Source.Status is not WorkOrderStatus.Cancelled and not WorkOrderStatus.Voided));
+        Replace(UnpaidOrders, Orders.Where(r => r.Source.DueMinor > 0 && r.Source.Status is not WorkOrderStatus.Cancelled and not WorkOrderStatus.Void));
         foreach (var command in commands) command.Refresh();
     }
 
@@ -829,7 +832,7 @@ public sealed partial class WorkspaceV02ViewModel : Observable
     /// </summary>
     public async Task PayAsync()
     {
-        if (CurrentOrder?.Status != WorkOrderStatus.ReadyToPay) throw new InvalidOperationException("請先將工單轉為待結帳");
+        if (CurrentOrder?.Status != WorkOrderStatus.AwaitingCheckout) throw new InvalidOperationException("請先將工單轉為待結帳");
         if (dirty || SelectedQuote is null) throw new InvalidOperationException("請先儲存並試算本次結帳");
         var receivable = await service.RecordPaymentAsync(CurrentOrder.Id, PaymentMethod, UiText.Amount(PaymentAmount));
         DueText = UiText.Money(receivable.DueMinor); PaidText = UiText.Money(receivable.PaidMinor);
