@@ -36,7 +36,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             ["CUSTNAME.DBF"] = ("CUSTNAME", 11)
         };
 
-    private static SqliteCommand Cmd(SqliteConnection db, SqliteTransaction? tx,
+    internal static SqliteCommand Cmd(SqliteConnection db, SqliteTransaction? tx,
         string sql, params (string Name, object? Value)[] args)
     {
         var c = db.CreateCommand();
@@ -45,7 +45,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
         return c;
     }
 
-    private static long Scalar(SqliteConnection db, SqliteTransaction? tx, string sql,
+    internal static long Scalar(SqliteConnection db, SqliteTransaction? tx, string sql,
         params (string Name, object? Value)[] args)
     {
         using var c = Cmd(db, tx, sql, args);
@@ -55,26 +55,26 @@ public sealed class SupercarV02ImportProfile : IImportProfile
     /// <summary>
     /// RETURNING id is appended unless the SQL already has it.
     /// </summary>
-    private static long Insert(SqliteConnection db, SqliteTransaction tx, string sql,
+    internal static long Insert(SqliteConnection db, SqliteTransaction tx, string sql,
         params (string Name, object? Value)[] args)
         => Scalar(db, tx,
             sql.Contains(" RETURNING id", StringComparison.OrdinalIgnoreCase)
                 ? sql : sql + " RETURNING id", args);
 
-    private static void Exec(SqliteConnection db, SqliteTransaction? tx, string sql,
+    internal static void Exec(SqliteConnection db, SqliteTransaction? tx, string sql,
         params (string Name, object? Value)[] args)
     {
         using var c = Cmd(db, tx, sql, args);
         c.ExecuteNonQuery();
     }
 
-    private static string F(IReadOnlyDictionary<string, string> r, string key)
+    internal static string F(IReadOnlyDictionary<string, string> r, string key)
         => r.TryGetValue(key, out var v) ? v.Trim() : "";
 
-    private static string First(IReadOnlyDictionary<string, string> r, params string[] keys)
+    internal static string First(IReadOnlyDictionary<string, string> r, params string[] keys)
         => keys.Select(k => F(r, k)).FirstOrDefault(s => s.Length > 0) ?? "";
 
-    private static object Db(string value) => string.IsNullOrWhiteSpace(value) ? DBNull.Value : value;
+    internal static object Db(string value) => string.IsNullOrWhiteSpace(value) ? DBNull.Value : value;
     private static string? Date(string value) => ImportEngine.ParseDate(value);
 
     private static string? Year(string value)
@@ -131,7 +131,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
         return !reader.Read() && needed;
     }
 
-    private static SqliteConnection Open(string path, bool readOnly = false)
+    internal static SqliteConnection Open(string path, bool readOnly = false)
     {
         // Pooling is off, so the file is released on dispose.
         var b = new SqliteConnectionStringBuilder { DataSource = path,
@@ -142,7 +142,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
         connection.Open(); return connection;
     }
 
-    private static async Task<string> Fingerprint(string[] paths, CancellationToken ct)
+    internal static async Task<string> Fingerprint(string[] paths, CancellationToken ct)
     {
         using var h = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         foreach (var path in paths)
