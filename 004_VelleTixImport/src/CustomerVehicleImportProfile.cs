@@ -188,7 +188,10 @@ public sealed class CustomerVehicleImportProfile(string rulesPath) : IImportProf
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var (entity, id) = ImportRow(db, tx, table, JsonSerializer.Deserialize<Dictionary<string, string>>(payload)!);
-                // A row that cannot be applied gets no link and stays pending.
+                // As in the v02 profile, the staged row takes its outcome; a row that cannot be
+                // applied gets no link and stays pending.
+                Exec(plan.Stage, null, "UPDATE rows SET outcome=$out WHERE file=$f AND table_name=$t AND row_no=$r",
+                    ("$out", id == null ? "Pending" : "Imported"), ("$f", file), ("$t", table), ("$r", row));
                 if (id == null) { pending++; continue; }
                 var key = row.ToString(CultureInfo.InvariantCulture);
                 Exec(db, tx, "INSERT INTO import_source_links(source_file,source_table,source_key,target_entity,target_id,first_run_id) VALUES($f,$t,$k,$e,$id,$run)",
