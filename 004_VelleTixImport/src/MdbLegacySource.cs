@@ -50,7 +50,7 @@ public sealed partial class MdbLegacySource(string path, string? toolsDirectory,
     /// Splits CSV text into records. Quoted fields may hold commas, doubled quotes and line breaks;
     /// an empty unquoted field (NULL) reads as "".
     /// </summary>
-    internal static IEnumerable<string[]> ParseCsv(string text)
+    private static IEnumerable<string[]> ParseCsv(string text)
     {
         var fields = new List<string>();
         var field = new StringBuilder();
