@@ -164,14 +164,7 @@ public sealed class CustomerVehicleImportProfile(string rulesPath) : IImportProf
         // When nothing is ready, no backup is taken and no run is recorded.
         if (plan.Counts.Success == 0) return new ImportReceipt(plan.Counts, plan.IssueCounts, null, null);
         using var db = Open(plan.TargetPath);
-        var backupDir = Path.Combine(Path.GetDirectoryName(plan.TargetPath)!, "backups");
-        Directory.CreateDirectory(backupDir);
-        var backupPath = Path.Combine(backupDir, $"before-customer-vehicle-import-{DateTimeOffset.UtcNow:yyyyMMddHHmmss}-{Guid.NewGuid():N}.db");
-        using (var backup = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = backupPath, Pooling = false }.ToString()))
-        {
-            backup.Open();
-            db.BackupDatabase(backup);
-        }
+        var backupPath = Backup(db, plan.TargetPath, "customer-vehicle");
         using var tx = db.BeginTransaction();
         try
         {

@@ -359,6 +359,28 @@ public sealed class SupercarV02ImportProfile : IImportProfile
         foreach(var row in blocked) Exec(stage,null,"UPDATE rows SET outcome='Pending',reason=$reason WHERE file=$file AND table_name=$table AND row_no=$row",("$reason",row.Reason),("$file",row.File),("$table",row.Table),("$row",row.Row));
     }
 
+    /// <summary>
+    /// Copies the target into backups/ beside it before an import, as before-{name}-import-*.db,
+    /// and returns the copy's path.
+    /// </summary>
+    internal static string Backup(SqliteConnection db, string targetPath, string name)
+    {
+        var backupDir = Path.Combine(Path.GetDirectoryName(targetPath)!, "backups");
+        Directory.CreateDirectory(backupDir);
+        // The UTC timestamp plus a GUID keeps two backups made in the same second from overwriting
+        // each other.
+        var backupPath = Path.Combine(backupDir, $"before-{name}-import-{DateTimeOffset.UtcNow:yyyyMMddHHmmss}-{Guid.NewGuid():N}.db");
+        var backupBuilder = new SqliteConnectionStringBuilder { DataSource = backupPath, Pooling = false };
+        using (var backup = new SqliteConnection(backupBuilder.ToString()))
+        {
+            backup.Open();
+            // The backup is complete before the transaction begins. A failed import rolls back and
+            // leaves the backup in place.
+            db.BackupDatabase(backup);
+        }
+        return backupPath;
+    }
+
     public async Task<ImportReceipt> CommitAsync(ImportPlan plan, CancellationToken cancellationToken = default)
     {
         if (plan.ProfileId != Id) throw new ArgumentException("profile 不符");
@@ -369,19 +391,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
         using var db = Open(plan.TargetPath);
         // When nothing is ready, no backup is taken and no run is recorded.
         if (plan.Counts.Success == 0) return new ImportReceipt(plan.Counts, plan.IssueCounts, null, null);
-        var backupDir = Path.Combine(Path.GetDirectoryName(plan.TargetPath)!, "backups");
-        Directory.CreateDirectory(backupDir);
-        // The UTC timestamp plus a GUID keeps two backups made in the same second from overwriting
-        // each other.
-        var backupPath = Path.Combine(backupDir, $"before-supercar-import-{DateTimeOffset.UtcNow:yyyyMMddHHmmss}-{Guid.NewGuid():N}.db");
-        var backupBuilder = new SqliteConnectionStringBuilder { DataSource = backupPath, Pooling = false };
-        using (var backup = new SqliteConnection(backupBuilder.ToString()))
-        {
-            backup.Open();
-            // The backup is complete before the transaction begins. A failed import rolls back and
-            // leaves the backup in place.
-            db.BackupDatabase(backup);
-        }
+        var backupPath = Backup(db, plan.TargetPath, "supercar");
         using var tx = db.BeginTransaction();
         try
         {
