@@ -211,7 +211,7 @@ public sealed class AdditionEditor : Observable
     private bool accepted;
     private DateTimeOffset? acceptedAt;
 
-    public long Id { get; init; }
+    public long? Id { get; init; }
     public string Title { get => title; set => Set(ref title, value); }
     public string Reason { get => reason; set => Set(ref reason, value); }
     public string Method { get => method; set => Set(ref method, value); }
@@ -255,7 +255,7 @@ public sealed class AdditionEditor : Observable
         // consent time with the current time.
         return new AdditionEditor
         {
-            Id = row.Id ?? 1,
+            Id = row.Id,
             title = row.Title,
             reason = row.Reason ?? "",
             method = row.ConsentMethod ?? "",

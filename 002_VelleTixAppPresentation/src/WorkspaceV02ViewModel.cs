@@ -736,7 +736,7 @@ public sealed partial class WorkspaceV02ViewModel : Observable
             Replace(Additions, draft.Additions.Select(AdditionEditor.From));
             // New additions must not reuse a stored id. For example, ids 3 and 7 give a next id of
             // 8, and no additions give 1.
-            nextAdditionId = Math.Max(1, Additions.Select(a => a.Id).DefaultIfEmpty(0).Max() + 1);
+            nextAdditionId = Math.Max(1, Additions.Select(a => a.Id ?? 0).DefaultIfEmpty(0).Max() + 1);
             Replace(Payments, detail.Payments);
             // Only the quote stored with the order is restored. Per-option quotes are cleared so
             // stale totals are never shown.

@@ -356,4 +356,8 @@ public sealed class WorkspaceViewModelTests : IDisposable
         var addition = new AdditionEditor { Title = title, Method = method, CustomerName = "王小明", Accepted = true };
         Assert.Equal(expected, Assert.Throws<ArgumentException>(addition.ToDraft).Message);
     }
+
+    [Fact]
+    public void AnAdditionWithoutAnIdIsSentBackWithoutOne() =>
+        Assert.Null(AdditionEditor.From(new AdditionDraft(null, "煞車片", "磨損", false)).ToDraft().Id);
 }
