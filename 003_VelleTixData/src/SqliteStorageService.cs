@@ -306,8 +306,8 @@ public class SqliteStorageService : IStorageService
             ORDER BY c.name,c.id
             """;
         command.Parameters.AddWithValue("$q", query);
-        // % and _ are escaped so they match literally. For example, "A_1" becomes "%A\_1%".
-        command.Parameters.AddWithValue("$like", "%" + query.Replace("%", "\\%").Replace("_", "\\_") + "%");
+        // \, % and _ are escaped so they match literally. For example, "A_1" becomes "%A\_1%".
+        command.Parameters.AddWithValue("$like", "%" + query.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%");
         var rows = new List<CustomerRow>();
         using var reader = command.ExecuteReader();
         while (reader.Read())
