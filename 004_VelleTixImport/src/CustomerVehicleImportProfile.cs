@@ -177,14 +177,14 @@ public sealed class CustomerVehicleImportProfile(string rulesPath) : IImportProf
             using (var reader = c.ExecuteReader())
                 while (reader.Read()) ready.Add((reader.GetString(0), reader.GetString(1), reader.GetInt64(2), reader.GetString(3)));
             int imported = 0, pending = plan.Counts.Pending;
+            var outcomes = new List<(string File, string Table, long Row, string Outcome)>();
             foreach (var (file, table, row, payload) in ready)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var (entity, id) = ImportRow(db, tx, table, JsonSerializer.Deserialize<Dictionary<string, string>>(payload)!);
-                // As in the v02 profile, the staged row takes its outcome; a row that cannot be
-                // applied gets no link and stays pending.
-                Exec(plan.Stage, null, "UPDATE rows SET outcome=$out WHERE file=$f AND table_name=$t AND row_no=$r",
-                    ("$out", id == null ? "Pending" : "Imported"), ("$f", file), ("$t", table), ("$r", row));
+                // As in the v02 profile, the staged row takes its outcome once the target has
+                // committed; a row that cannot be applied gets no link and stays pending.
+                outcomes.Add((file, table, row, id == null ? "Pending" : "Imported"));
                 if (id == null) { pending++; continue; }
                 var key = row.ToString(CultureInfo.InvariantCulture);
                 Exec(db, tx, "INSERT INTO import_source_links(source_file,source_table,source_key,target_entity,target_id,first_run_id) VALUES($f,$t,$k,$e,$id,$run)",
@@ -199,6 +199,9 @@ public sealed class CustomerVehicleImportProfile(string rulesPath) : IImportProf
                     ("$run", run), ("$row", issue.Row), ("$code", issue.Code), ("$detail", issue.SourceFile + "/" + issue.SourceTable));
             Exec(db, tx, "UPDATE import_runs SET status='Completed',imported_count=imported_count+$n,issue_count=(SELECT count(*) FROM import_issues WHERE run_id=$id) WHERE id=$id", ("$n", imported), ("$id", run));
             tx.Commit();
+            foreach (var (file, table, row, outcome) in outcomes)
+                Exec(plan.Stage, null, "UPDATE rows SET outcome=$out WHERE file=$f AND table_name=$t AND row_no=$r",
+                    ("$out", outcome), ("$f", file), ("$t", table), ("$r", row));
             return new ImportReceipt(new ImportCounts(imported, plan.Counts.Skipped, pending), plan.IssueCounts, run, backupPath);
         }
         catch { tx.Rollback(); throw; }

@@ -442,9 +442,9 @@ public sealed class SupercarV02ImportProfile : IImportProfile
                     if (outcome == "Skipped" && id.HasValue) RegisterMap(table, r, id.Value, cars, orders, parts, insurers, db, tx);
                 }
             }
-            // The staging reader is closed before its rows are updated.
+            // The staging reader is closed before its rows are updated, and they are updated only
+            // once the target has committed, so a failed commit leaves them as they were.
             rows.Close();
-            foreach (var u in updates) Exec(plan.Stage, null, "UPDATE rows SET outcome=$out WHERE file=$file AND table_name=$table AND row_no=$row", ("$out", u.Outcome), ("$file", u.File), ("$table", u.Table), ("$row", u.Row));
             var persisted=new HashSet<string>(StringComparer.Ordinal);
             using(var c=Cmd(db,tx,"SELECT source_row,error_code,detail FROM import_issues WHERE run_id=$run",("$run",run)))
             using(var r=c.ExecuteReader())while(r.Read())persisted.Add(r.GetInt64(0)+"|"+r.GetString(1)+"|"+(r.IsDBNull(2)?"":r.GetString(2)));
@@ -457,6 +457,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             // this run too.
             Exec(db, tx, "UPDATE import_runs SET status='Completed',imported_count=imported_count+$n,issue_count=(SELECT count(*) FROM import_issues WHERE run_id=$id) WHERE id=$id", ("$n", imported), ("$id", run));
             tx.Commit();
+            foreach (var u in updates) Exec(plan.Stage, null, "UPDATE rows SET outcome=$out WHERE file=$file AND table_name=$table AND row_no=$row", ("$out", u.Outcome), ("$file", u.File), ("$table", u.Table), ("$row", u.Row));
             return new ImportReceipt(new ImportCounts(imported, skipped, pending), plan.IssueCounts, run, backupPath);
         }
         catch { tx.Rollback(); throw; }
@@ -582,8 +583,14 @@ public sealed class SupercarV02ImportProfile : IImportProfile
                 var esti=table.Equals("PreRCarFix",StringComparison.OrdinalIgnoreCase);
                 var number = esti ? "PRE-"+F(r,"估價單號") : F(r, "FIX_NO");
                 var plate = Key(Plate(r));
-                // The vehicle must be known from a CUSTOMER row in this run or an earlier one.
-                if (!cars.TryGetValue(plate, out var ids)) return ("work_orders", null);
+                // The vehicle must be known from a CUSTOMER row in this run or be in the target
+                // already, as the preview allows. A plate key held by two vehicles goes to review.
+                if (!cars.TryGetValue(plate, out var ids))
+                {
+                    using (var v = Cmd(db, tx, "SELECT id,current_customer_id FROM vehicles WHERE plate_key=$key", ("$key", plate)))
+                    using (var hit = v.ExecuteReader()) if (hit.Read()) { ids = (hit.GetInt64(0), hit.GetInt64(1)); if (hit.Read()) ids = default; }
+                    if (ids.Vehicle == 0) return ("work_orders", null);
+                }
                 if (Scalar(db, tx, "SELECT count(*) FROM work_orders WHERE number=$number", ("$number", number)) > 0) return ("work_orders", null);
                 // A missing date falls back to the fixed 1900-01-01.
                 var date = Date(esti ? F(r,"估價日期") : First(r, "DATE", "IN_DATE"))??"1900-01-01";
@@ -605,7 +612,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             {
                 var esti=table.Equals("PreSCarFix",StringComparison.OrdinalIgnoreCase);
                 var number = esti ? "PRE-"+F(r,"估價單號") : First(r, "Fix_No", "FIX_NO");
-                if (!orders.TryGetValue(number, out var order)) return ("work_order_lines", null);
+                if (!orders.TryGetValue(number, out var order) && (order = Scalar(db, tx, "SELECT id FROM work_orders WHERE number=$number", ("$number", number))) == 0) return ("work_order_lines", null);
                 var name = esti?F(r,"零件名稱"):First(r, "ItemName", "FixItemName"); if (name.Length == 0) name = "來源未命名項目";
                 var itemCode = esti?F(r,"零件代號"):First(r,"ItemNo","FixItemNo");
                 var category = esti?"Part":(table.Equals("FIXRPT",StringComparison.OrdinalIgnoreCase)&&F(r,"FixItemName").Length>0?"Labor":"Part");
@@ -624,7 +631,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             case "CUST_PAY":
             {
                 var number = F(r, "Fix_No");
-                if (!orders.TryGetValue(number, out var order)) return ("payments", null);
+                if (!orders.TryGetValue(number, out var order) && (order = Scalar(db, tx, "SELECT id FROM work_orders WHERE number=$number", ("$number", number))) == 0) return ("payments", null);
                 var total = Scalar(db, tx, "SELECT total_minor FROM receivables WHERE work_order_id=$id", ("$id", order));
                 var paid = Scalar(db, tx, "SELECT paid_minor FROM receivables WHERE work_order_id=$id", ("$id", order));
                 var amount = Money(F(r, "Total")); if (amount == 0) amount = Money(F(r, "Cash"));
@@ -646,7 +653,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             case "CUSTNOTPAY":
             {
                 var number = F(r, "Fix_No");
-                if (!orders.TryGetValue(number, out var order)) return ("receivables", null);
+                if (!orders.TryGetValue(number, out var order) && (order = Scalar(db, tx, "SELECT id FROM work_orders WHERE number=$number", ("$number", number))) == 0) return ("receivables", null);
                 var notPays = Money(F(r, "NotPays"));
                 var due = Scalar(db, tx, "SELECT due_minor FROM receivables WHERE work_order_id=$id", ("$id", order));
                 // Nothing is written for CUSTNOTPAY. The row only links to the order when NotPays

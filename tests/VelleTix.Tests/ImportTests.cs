@@ -93,6 +93,31 @@ public sealed class ImportTests
     }
 
     [Fact]
+    public async Task SupercarV02_orders_lines_and_payments_attach_to_what_an_earlier_run_imported()
+    {
+        using var temp = new TempFolder();
+        var folder = temp.CopyFixture("supercar-v02");
+        string[] Files(params string[] names) => [.. names.Select(name => Path.Combine(folder, name))];
+        using var storage = await OpenAsync(temp);
+        await storage.PreviewImportAsync(Files("Base.mdb"));
+        await storage.CommitImportAsync();
+
+        // Orders without the customer file find their vehicles from the first run.
+        var preview = await storage.PreviewImportAsync(Files("RCar089.MDB"));
+        var result = await storage.CommitImportAsync();
+        Assert.Equal((3, 2), (preview.Success, preview.Pending));
+        Assert.Equal((3, 2), (result.Success, result.Pending));
+
+        // Lines and payments without the order file find their orders from the second run.
+        preview = await storage.PreviewImportAsync(Files("SCar089.MDB", "Cust_Pay.MDB"));
+        result = await storage.CommitImportAsync();
+        Assert.Equal((4, 1), (preview.Success, preview.Pending));
+        Assert.Equal((3, 2), (result.Success, result.Pending));
+        Assert.Equal(["F0001|1|300000|50000"], Rows(temp.DatabasePath,
+            "SELECT o.number,(SELECT count(*) FROM work_order_lines l WHERE l.work_order_id=o.id),r.paid_minor,r.due_minor FROM work_orders o JOIN receivables r ON r.work_order_id=o.id WHERE o.number='F0001'"));
+    }
+
+    [Fact]
     public async Task CustomerVehicle_fixture_previews_commits_and_previews_again_as_already_imported()
     {
         using var temp = new TempFolder();
