@@ -106,13 +106,13 @@ public partial class MainWindow : Window
         // InitializeComponent can raise this before the view model and DataContext are assigned,
         // so the null check avoids using them too early. Restarting the timer means only the last
         // change in a 300 ms burst triggers a search.
-        if (DataContext is null || viewModel.Busy) return;
+        if (DataContext is null) return;
         catalogDebounce.Stop();
         catalogDebounce.Start();
     }
     private void CatalogKind_Changed(object sender, SelectionChangedEventArgs e)
     {
-        if (DataContext is null || viewModel.Busy) return;
+        if (DataContext is null) return;
         catalogDebounce.Stop();
         catalogDebounce.Start();
     }
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
     }
     private void PartsQuery_Changed(object sender, TextChangedEventArgs e)
     {
-        if (DataContext is null || viewModel.Busy) return;
+        if (DataContext is null) return;
         partsDebounce.Stop();
         partsDebounce.Start();
     }
