@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -477,7 +478,7 @@ public class SqliteStorageService : IStorageService
             command.Parameters.Clear();
             command.CommandText = "INSERT INTO reminders(vehicle_id,kind,due_date,due_km) VALUES ($id,'Maintenance',$date,$km)";
             command.Parameters.AddWithValue("$id", vehicleId.Value);
-            command.Parameters.AddWithValue("$date", Db(vehicle.MaintenanceDate?.ToString("yyyy-MM-dd")));
+            command.Parameters.AddWithValue("$date", Db(vehicle.MaintenanceDate?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
             command.Parameters.AddWithValue("$km", Db(vehicle.MaintenanceKm > 0 ? vehicle.MaintenanceKm : null));
             command.ExecuteNonQuery();
         }
@@ -487,7 +488,7 @@ public class SqliteStorageService : IStorageService
             command.Parameters.Clear();
             command.CommandText = "INSERT INTO reminders(vehicle_id,kind,due_date) VALUES ($id,'Inspection',$date)";
             command.Parameters.AddWithValue("$id", vehicleId.Value);
-            command.Parameters.AddWithValue("$date", vehicle.InspectionDate.Value.ToString("yyyy-MM-dd"));
+            command.Parameters.AddWithValue("$date", vehicle.InspectionDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
             command.ExecuteNonQuery();
         }
 
@@ -628,8 +629,9 @@ public class SqliteStorageService : IStorageService
             : null;
 
     /// <summary>
-    /// Example: " ab-12 3 " becomes "AB123".
+    /// Example: " ab-12 3 " becomes "AB123". Full-width characters fold to ASCII through NFKC, as
+    /// the vehicle search folds its query.
     /// </summary>
     private static string NormalizePlate(string plate) =>
-        new(plate.Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
+        new(plate.Normalize(NormalizationForm.FormKC).Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Data.Sqlite;
 using VelleTix.Core;
 using VelleTix.Data;
@@ -70,6 +71,24 @@ public class StorageTests
         Assert.Equal(2, (await storage.GetRemindersAsync()).Count(r => r.Kind == "Missing"));
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             storage.SaveVehicleAsync(new VehicleEditor(id, owner + 1, "ab-123", null, null, null, null, null)));
+    }
+
+    [Fact]
+    public async Task Vehicles_TypedFullWidthOnATaiwanCalendar_KeepTheirPlateKeyAndReminderDate()
+    {
+        using var temp = new TempFolder();
+        var svc = new SqliteV02Service(temp.DatabasePath);
+        await svc.InitializeAsync();
+        var owner = await svc.SaveCustomerAsync(new CustomerEditor(null, "林", null, null));
+        var culture = (CultureInfo)CultureInfo.GetCultureInfo("zh-TW").Clone();
+        culture.DateTimeFormat.Calendar = new TaiwanCalendar();
+        var before = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = culture;
+        try { await svc.SaveVehicleAsync(new VehicleEditor(null, owner, "ＡＢＣ－１２３４", null, null, null, null, new DateOnly(2030, 5, 1))); }
+        finally { CultureInfo.CurrentCulture = before; }
+
+        Assert.Single(await svc.QuickFindVehiclesAsync("abc-1234"));
+        Assert.Equal(new DateOnly(2030, 5, 1), Assert.Single(await svc.GetVehiclesAsync(owner)).InspectionDate);
     }
 
     [Fact]
