@@ -641,7 +641,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
                 if (amount <= 0 || amount > total - paid) return ("payments", null);
                 // With no payment date, today's UTC date is used. The received time is fixed at
                 // noon, +08:00.
-                var paidAt=Date(F(r,"In_Date")) ?? DateTimeOffset.UtcNow.ToString("yyyy-MM-dd");
+                var paidAt=Date(F(r,"In_Date")) ?? DateTimeOffset.UtcNow.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 // If both are present, card wins over check. When neither is positive, the method
                 // is cash.
                 var method=Money(F(r,"CardPay"))>0?"Card":Money(F(r,"Check"))>0?"Check":"Cash";
