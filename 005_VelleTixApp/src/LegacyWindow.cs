@@ -20,6 +20,7 @@ public partial class LegacyWindow
     private int _days = 30;
     private long? _editingVehicleId;
     private long? _editingCatalogId;
+    private string? _editingCatalogKind;
 
     public LegacyWindow(IStorageService storage)
     {
@@ -229,7 +230,7 @@ public partial class LegacyWindow
     private void CatalogGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         if (CatalogGrid.SelectedItem is not CatalogRow c) return;
-        _editingCatalogId = c.Id;
+        _editingCatalogId = c.Id; _editingCatalogKind = c.Kind;
         // Any kind other than 項目 selects the second entry.
         CatalogKindBox.SelectedIndex = c.Kind == "項目" ? 0 : 1;
         CatalogCodeBox.Text = c.Code;
@@ -251,6 +252,9 @@ public partial class LegacyWindow
     private async void SaveCatalog_Click(object sender, RoutedEventArgs e) => await Guard(async () =>
     {
         var kind = CatalogKindBox.SelectedIndex == 0 ? "項目" : "零件";
+        // Services and parts are numbered apart, so an id only updates a row of its own kind.
+        if (_editingCatalogId is not null && kind != _editingCatalogKind)
+            throw new ArgumentException("既有項目不可變更類別，請按新增");
         // 12.345 becomes 1234.5 and rounds to 1235. Empty or malformed text throws, and Guard
         // reports it.
         var price = (long)Math.Round(decimal.Parse(CatalogPriceBox.Text, CultureInfo.CurrentCulture) * 100m,
@@ -258,7 +262,7 @@ public partial class LegacyWindow
         var id = await _storage.SaveCatalogAsync(new CatalogEditor(_editingCatalogId, kind, CatalogCodeBox.Text,
             CatalogNameBox.Text, CatalogUnitBox.Text, price));
         await RefreshCatalog();
-        CatalogGrid.SelectedItem = CatalogGrid.ItemsSource.Cast<CatalogRow>().FirstOrDefault(c => c.Id == id);
+        CatalogGrid.SelectedItem = CatalogGrid.ItemsSource.Cast<CatalogRow>().FirstOrDefault(c => c.Id == id && c.Kind == kind);
         StatusText.Text = "專區名稱已儲存";
     });
 
