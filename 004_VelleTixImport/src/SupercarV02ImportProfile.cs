@@ -230,8 +230,13 @@ public sealed class SupercarV02ImportProfile : IImportProfile
                             "SELECT count(*) FROM import_source_links WHERE source_file=$f AND source_table=$t AND source_key=$k",
                             ("$f", file), ("$t", table.Name),
                             ("$k", current.ToString(CultureInfo.InvariantCulture))) > 0)
+                        {
                             outcome = tableName.Equals("CUSTOMER", StringComparison.OrdinalIgnoreCase)
                                 && NeedsEnrichment(existing, values) ? "Enrich" : "Skipped";
+                            // A linked row still holds its plate and customer code, so a later row
+                            // repeating them is flagged as it was on the first import.
+                            if (tableName.Equals("CUSTOMER", StringComparison.OrdinalIgnoreCase)) { seenPlate.Add(Key(Plate(values))); seenCustomers.TryAdd(First(values, "CUST", "CUSTNO"), First(values, "NAME", "CUST")); }
+                        }
                         else if (completed) { outcome = "Pending"; reason = "UnresolvedPreviousImport"; }
                         else if (tableName.Equals("CUSTOMER", StringComparison.OrdinalIgnoreCase))
                         {

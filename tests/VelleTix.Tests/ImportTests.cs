@@ -115,6 +115,11 @@ public sealed class ImportTests
         Assert.Equal((3, 2), (result.Success, result.Pending));
         Assert.Equal(["F0001|1|300000|50000"], Rows(temp.DatabasePath,
             "SELECT o.number,(SELECT count(*) FROM work_order_lines l WHERE l.work_order_id=o.id),r.paid_minor,r.due_minor FROM work_orders o JOIN receivables r ON r.work_order_id=o.id WHERE o.number='F0001'"));
+
+        // Rows linked by the first run still hold their plates and codes for the duplicate checks.
+        preview = await storage.PreviewImportAsync(ImportEngine.DiscoverSourceFiles(folder));
+        Assert.Contains("CUSTOMER:5:DuplicatePlate", Problems(preview));
+        Assert.Contains("CUSTOMER:6:DuplicateCustomerCode", Problems(preview));
     }
 
     [Fact]
