@@ -474,6 +474,13 @@ public sealed class SupercarV02ImportProfile : IImportProfile
     private static void RegisterMap(string table, IReadOnlyDictionary<string, string> r, long id, Dictionary<string,(long,long)> cars, Dictionary<string,long> orders, Dictionary<string,long> parts, Dictionary<string,long> insurers, SqliteConnection db, SqliteTransaction tx)
     { switch(table.ToUpperInvariant()){case "CUSTOMER":cars[Key(Plate(r))]=(id,Scalar(db,tx,"SELECT current_customer_id FROM vehicles WHERE id=$id",("$id",id)));break;case "RCARFIX":orders[F(r,"FIX_NO")]=id;break;case "PRERCARFIX":orders["PRE-"+F(r,"估價單號")]=id;break;case "ITEM":parts[F(r,"ItemNo")]=id;break;case "INSURE":insurers[F(r,"INSURENO")]=id;break;}}
 
+    /// <summary>
+    /// An order from this plan, else one already in the target with that number, as the preview
+    /// allows; 0 when neither has it.
+    /// </summary>
+    private static long Order(SqliteConnection db, SqliteTransaction tx, Dictionary<string,long> orders, string number) =>
+        orders.TryGetValue(number, out var id) ? id : Scalar(db, tx, "SELECT id FROM work_orders WHERE number=$number", ("$number", number));
+
     private static (string Entity,long? Id) ImportRow(SqliteConnection db, SqliteTransaction tx, string table, IReadOnlyDictionary<string,string> r,
         Dictionary<string,(long Vehicle,long Customer)> cars, Dictionary<string,long> orders, Dictionary<string,long> parts, Dictionary<string,long> insurers)
     {
@@ -617,7 +624,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             {
                 var esti=table.Equals("PreSCarFix",StringComparison.OrdinalIgnoreCase);
                 var number = esti ? "PRE-"+F(r,"估價單號") : First(r, "Fix_No", "FIX_NO");
-                if (!orders.TryGetValue(number, out var order) && (order = Scalar(db, tx, "SELECT id FROM work_orders WHERE number=$number", ("$number", number))) == 0) return ("work_order_lines", null);
+                var order = Order(db, tx, orders, number); if (order == 0) return ("work_order_lines", null);
                 var name = esti?F(r,"零件名稱"):First(r, "ItemName", "FixItemName"); if (name.Length == 0) name = "來源未命名項目";
                 var itemCode = esti?F(r,"零件代號"):First(r,"ItemNo","FixItemNo");
                 var category = esti?"Part":(table.Equals("FIXRPT",StringComparison.OrdinalIgnoreCase)&&F(r,"FixItemName").Length>0?"Labor":"Part");
@@ -636,7 +643,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             case "CUST_PAY":
             {
                 var number = F(r, "Fix_No");
-                if (!orders.TryGetValue(number, out var order) && (order = Scalar(db, tx, "SELECT id FROM work_orders WHERE number=$number", ("$number", number))) == 0) return ("payments", null);
+                var order = Order(db, tx, orders, number); if (order == 0) return ("payments", null);
                 var total = Scalar(db, tx, "SELECT total_minor FROM receivables WHERE work_order_id=$id", ("$id", order));
                 var paid = Scalar(db, tx, "SELECT paid_minor FROM receivables WHERE work_order_id=$id", ("$id", order));
                 var amount = Money(F(r, "Total")); if (amount == 0) amount = Money(F(r, "Cash"));
@@ -658,7 +665,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             case "CUSTNOTPAY":
             {
                 var number = F(r, "Fix_No");
-                if (!orders.TryGetValue(number, out var order) && (order = Scalar(db, tx, "SELECT id FROM work_orders WHERE number=$number", ("$number", number))) == 0) return ("receivables", null);
+                var order = Order(db, tx, orders, number); if (order == 0) return ("receivables", null);
                 var notPays = Money(F(r, "NotPays"));
                 var due = Scalar(db, tx, "SELECT due_minor FROM receivables WHERE work_order_id=$id", ("$id", order));
                 // Nothing is written for CUSTNOTPAY. The row only links to the order when NotPays
