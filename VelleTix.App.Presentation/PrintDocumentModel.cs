@@ -36,13 +36,34 @@ public sealed record PrintDocumentModel(string Title,string ShopHeader,string Co
         if(capacity-pages[^1].Count<2)CarryHeader();else Add(tableHeader);
         var approved=draft.Lines.Where(l=>!l.AdditionId.HasValue||draft.Additions.Any(a=>a.Id==l.AdditionId&&a.Accepted)).ToArray();
         if(approved.Length!=model.Lines.Count)throw new InvalidOperationException("施工明細與列印快照不一致，請重新產生");
-        for(var index=0;index<model.Lines.Count;index++){var line=model.Lines[index];var draftLine=approved[index];var name=line.Name;if(!string.IsNullOrWhiteSpace(draftLine.VendorName))name+="\u3000廠商："+draftLine.VendorName;if(!string.IsNullOrWhiteSpace(draftLine.PartNumber))name+="\u3000料號："+draftLine.PartNumber;var quantity=$"{(decimal)line.QuantityScaled/1000m:0.###} {line.Unit}";var unitPrice=line.UnitPriceMinor;if(draftLine.LaborMode==LaborPriceMode.Hourly){var hours=(decimal)(draftLine.LaborMinutes??0)/60m;var rate=draftLine.HourlyRateMinor??0L;name+=$"\u3000工時：{hours:0.####} 小時 × {(decimal)rate/100m:0.##}";quantity=$"{hours:0.####} 小時";unitPrice=rate;}
+        for(var index=0;index<model.Lines.Count;index++)
+        {
+            var line=model.Lines[index];
+            var draftLine=approved[index];
+            var name=line.Name;
+            if(!string.IsNullOrWhiteSpace(draftLine.VendorName))name+="\u3000廠商："+draftLine.VendorName;
+            if(!string.IsNullOrWhiteSpace(draftLine.PartNumber))name+="\u3000料號："+draftLine.PartNumber;
+            var quantity=$"{line.QuantityScaled/1000m:0.###} {line.Unit}";
+            var unitPrice=line.UnitPriceMinor;
+            if(draftLine.LaborMode==LaborPriceMode.Hourly)
+            {
+                var hours=(draftLine.LaborMinutes??0)/60m;
+                var rate=draftLine.HourlyRateMinor??0L;
+                name+=$"\u3000工時：{hours:0.####} 小時 × {rate/100m:0.##}";
+                quantity=$"{hours:0.####} 小時";
+                unitPrice=rate;
+            }
             var fields=new[]{UiText.Category(draftLine.Category),name,quantity,UiText.Amount(unitPrice),UiText.Amount(line.TotalMinor)};
             string[] Fit(string value,int column)=>Wrap(value,Math.Max(1,(int)((layout.ColumnWidths[column]-8d)/layout.FontSize))).ToArray();
             var wrapped=fields.Select(Fit).ToArray();
             var needed=wrapped.Max(f=>f.Length);
             if(needed<=capacity-1&&pages[^1].Count+needed>capacity)CarryHeader();
-            for(var row=0;row<needed;row++){string Cell(int column)=>row<wrapped[column].Length?wrapped[column][row]:"";Add(new(Cell(1),Cell(2),Cell(3),Cell(4),false,Cell(0),PrintRowKind.Detail));}}
+            for(var row=0;row<needed;row++)
+            {
+                string Cell(int column)=>row<wrapped[column].Length?wrapped[column][row]:"";
+                Add(new(Cell(1),Cell(2),Cell(3),Cell(4),false,Cell(0),PrintRowKind.Detail));
+            }
+        }
         foreach(var addition in draft.Additions)Text($"加修 #{addition.Id}：{addition.Title}；原因：{addition.Reason}；"+(addition.Accepted?$"已同意／{addition.CustomerName}／{addition.ConsentMethod}／{addition.AcceptedAt?.ToOffset(TimeSpan.FromHours(8)):yyyy/MM/dd HH:mm zzz}":"未同意，不併入結帳"));
         foreach(var category in new[]{WorkLineCategory.Labor,WorkLineCategory.Part,WorkLineCategory.Consumable,WorkLineCategory.Outsource,WorkLineCategory.Disposal}){var subtotal=model.Lines.Where((_,index)=>approved[index].Category==category).Sum(l=>l.TotalMinor);Text(UiText.Category(category)+"小計："+UiText.Money(subtotal));}
         Text("費用小計："+UiText.Money(checkout.SubtotalMinor)+"\u3000折扣："+UiText.Money(checkout.DiscountMinor));
@@ -60,5 +81,13 @@ public sealed record PrintDocumentModel(string Title,string ShopHeader,string Co
         pages[^1].AddRange(signature);
         return new(title,header,contact,model.Number,pages.Select((rows,index)=>new PrintPage(index+1,pages.Count,rows)).ToArray(),checkout,signatureLabel,layout,headerRows);
     }
-    public static IEnumerable<string> Wrap(string text,int width){foreach(var paragraph in text.Replace("\r","").Split('\n')){var runes=paragraph.EnumerateRunes().ToArray();if(runes.Length==0){yield return "";continue;}foreach(var line in runes.Chunk(width))yield return string.Concat(line.Select(r=>r.ToString()));}}
+    public static IEnumerable<string> Wrap(string text,int width)
+    {
+        foreach(var paragraph in text.Replace("\r","").Split('\n'))
+        {
+            var runes=paragraph.EnumerateRunes().ToArray();
+            if(runes.Length==0){yield return "";continue;}
+            foreach(var line in runes.Chunk(width))yield return string.Concat(line.Select(r=>r.ToString()));
+        }
+    }
 }

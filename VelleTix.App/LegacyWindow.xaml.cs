@@ -238,7 +238,7 @@ public partial class LegacyWindow
         CatalogUnitBox.Text = c.Unit;
         // PriceMinor holds hundredths: 12345 shows as "123.45" and 12300 as "123". Display and
         // parsing both use the current culture, so the text reads back the same.
-        CatalogPriceBox.Text = ((decimal)c.PriceMinor / 100m).ToString("0.##", CultureInfo.CurrentCulture);
+        CatalogPriceBox.Text = (c.PriceMinor / 100m).ToString("0.##", CultureInfo.CurrentCulture);
     }
 
     private void NewCatalog_Click(object sender, RoutedEventArgs e)

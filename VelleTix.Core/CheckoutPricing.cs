@@ -64,13 +64,13 @@ public static class CheckoutPricing
         // 12,345 at 0.05 gives 6.1725 units before rounding, and the rounded count is multiplied
         // by 100.
         var taxMinor = options.IssueInvoice
-            ? checked(Pricing.RoundMinor((decimal)baseMinor * options.TaxRate / 100m) * 100L)
+            ? checked(Pricing.RoundMinor(baseMinor * options.TaxRate / 100m) * 100L)
             : 0L;
         var taxedMinor = checked(baseMinor + taxMinor);
         var surchargeApplied = options.PayByCard && options.CardSurchargeEnabled && options.CardRate > 0m;
         // The surcharge is charged on the taxed amount, so it includes the tax.
         var surchargeMinor = surchargeApplied
-            ? checked(Pricing.RoundMinor((decimal)taxedMinor * options.CardRate / 100m) * 100L)
+            ? checked(Pricing.RoundMinor(taxedMinor * options.CardRate / 100m) * 100L)
             : 0L;
         return new CheckoutQuote(
             subtotal,

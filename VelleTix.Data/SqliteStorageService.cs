@@ -15,15 +15,15 @@ namespace VelleTix.Data;
 public class SqliteStorageService : IStorageService
 {
     /// <summary>
-    /// Raising this requires a matching entry in Schema.Migrations.
+    /// The version Schema.Migrations reaches.
     /// </summary>
-    private const int CurrentSchemaVersion = 6;
+    private const int CurrentSchemaVersion = Schema.CurrentVersion;
 
     private readonly string _databasePath;
 
     public SqliteStorageService(string databasePath)
     {
-        _databasePath = System.IO.Path.GetFullPath(databasePath);
+        _databasePath = Path.GetFullPath(databasePath);
     }
 
     public Task InitializeAsync(CancellationToken cancellationToken = default)
