@@ -12,7 +12,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
     /// Web defaults mean camelCase names. Cached quotes and snapshots are written and read with
     /// these options.
     /// </summary>
-    private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly string _path;
 
     public SqliteV02Service(string databasePath)
@@ -94,26 +94,26 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
         return c.ExecuteNonQuery();
     }
 
-    private static string? T(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : r.GetString(i);
+    private static string? Text(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : r.GetString(i);
 
-    private static long? N(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : r.GetInt64(i);
+    private static long? Long(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : r.GetInt64(i);
 
     /// <summary>
     /// Stored dates must be exactly yyyy-MM-dd. That form also makes the text ordering used in
     /// ORDER BY match date order.
     /// </summary>
-    private static DateOnly D(string s) =>
+    private static DateOnly ParseDate(string s) =>
         DateOnly.ParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture);
 
-    private static DateOnly? DN(string? s) => s is null ? null : D(s);
+    private static DateOnly? ParseNullableDate(string? s) => s is null ? null : ParseDate(s);
 
-    private static string? DS(DateOnly? d) => d?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+    private static string? FormatDate(DateOnly? d) => d?.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// This keeps only letters and digits, folded through NFKC and upper-cased. For example,
     /// "ab-1234" becomes "AB1234", and full-width letters fold to ASCII ones.
     /// </summary>
-    private static string Key(string s) =>
+    private static string NormalizePlate(string s) =>
         new(s.Normalize(NormalizationForm.FormKC).Where(char.IsLetterOrDigit).Select(
             char.ToUpperInvariant).ToArray());
 
@@ -188,7 +188,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                OR EXISTS(SELECT 1 FROM customer_contacts cc WHERE cc.customer_id=c.id AND cc.value LIKE $text ESCAPE '\')
             ORDER BY v.id LIMIT $limit
             """,
-            ("$empty", query.Length == 0 ? 1 : 0), ("$key", "%" + Escape(Key(query)) + "%"), ("$text", "%" + Escape(query) + "%"),
+            ("$empty", query.Length == 0 ? 1 : 0), ("$key", "%" + Escape(NormalizePlate(query)) + "%"), ("$text", "%" + Escape(query) + "%"),
             ("$limit", limit)
         );
         var rows = new List<VehicleQuickResult>();
@@ -201,12 +201,12 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                     r.GetInt64(1),
                     r.GetString(2),
                     r.GetString(3),
-                    T(r, 4),
-                    T(r, 5),
-                    N(r, 6) is { } y ? checked((int)y) : null,
-                    T(r, 7),
-                    T(r, 8),
-                    T(r, 9)
+                    Text(r, 4),
+                    Text(r, 5),
+                    Long(r, 6) is { } y ? checked((int)y) : null,
+                    Text(r, 7),
+                    Text(r, 8),
+                    Text(r, 9)
                 )
             );
         }
@@ -248,12 +248,12 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                     r.GetInt64(1),
                     r.GetString(2),
                     r.GetString(3),
-                    T(r, 4),
-                    T(r, 5),
-                    N(r, 6) is { } year ? checked((int)year) : null,
-                    T(r, 7),
-                    T(r, 8),
-                    T(r, 9)
+                    Text(r, 4),
+                    Text(r, 5),
+                    Long(r, 6) is { } year ? checked((int)year) : null,
+                    Text(r, 7),
+                    Text(r, 8),
+                    Text(r, 9)
                 );
         }
 
@@ -279,8 +279,8 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                     new OwnershipPeriod(
                         r.GetInt64(0),
                         r.GetString(1),
-                        D(r.GetString(2)),
-                        DN(T(r, 3))
+                        ParseDate(r.GetString(2)),
+                        ParseNullableDate(Text(r, 3))
                     )
                 );
             }
@@ -304,7 +304,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                         r.GetInt64(0),
                         r.GetString(1),
                         Enum.Parse<WorkOrderStatus>(r.GetString(2)),
-                        D(r.GetString(3)),
+                        ParseDate(r.GetString(3)),
                         r.GetInt64(4),
                         r.GetInt64(5)
                     )
@@ -330,12 +330,12 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                         vehicleId,
                         vehicle.CustomerId,
                         vehicle.CustomerName,
-                        T(r, 4),
+                        Text(r, 4),
                         vehicle.Plate,
                         r.GetString(0),
-                        DN(T(r, 1)),
-                        N(r, 2),
-                        N(r, 3)
+                        ParseNullableDate(Text(r, 1)),
+                        Long(r, 2),
+                        Long(r, 3)
                     )
                 );
             }
@@ -376,16 +376,16 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                 r.GetString(0),
                 r.GetInt64(1),
                 r.GetInt64(2),
-                D(r.GetString(3)),
-                T(r, 4),
-                T(r, 5),
-                DN(T(r, 6)),
-                T(r, 7),
+                ParseDate(r.GetString(3)),
+                Text(r, 4),
+                Text(r, 5),
+                ParseNullableDate(Text(r, 6)),
+                Text(r, 7),
                 r.GetString(8),
                 Array.Empty<WorkLineDraft>(),
                 Array.Empty<AdditionDraft>(),
                 r.GetInt64(9),
-                DN(T(r, 12))
+                ParseNullableDate(Text(r, 12))
             );
             status = Enum.Parse<WorkOrderStatus>(r.GetString(10));
             revision = r.GetInt32(11);
@@ -408,11 +408,11 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                     new AdditionDraft(
                         r.GetInt64(0),
                         r.GetString(1),
-                        T(r, 2),
+                        Text(r, 2),
                         r.GetString(3) == "Accepted",
-                        T(r, 4) is { } occurred ? DateTimeOffset.Parse(occurred) : null,
-                        T(r, 5),
-                        T(r, 6)
+                        Text(r, 4) is { } occurred ? DateTimeOffset.Parse(occurred) : null,
+                        Text(r, 5),
+                        Text(r, 6)
                     )
                 );
             }
@@ -435,18 +435,18 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                     new WorkLineDraft(
                         Enum.Parse<WorkLineCategory>(r.GetString(0)),
                         r.GetString(1),
-                        T(r, 2),
-                        T(r, 3),
-                        T(r, 4),
+                        Text(r, 2),
+                        Text(r, 3),
+                        Text(r, 4),
                         r.GetInt64(5),
                         r.GetInt64(6),
                         r.GetInt64(7),
-                        T(r, 8) is null ? null : Enum.Parse<LaborPriceMode>(T(r, 8)!),
-                        N(r, 9) is { } minutes ? checked((int)minutes) : null,
-                        N(r, 10),
-                        N(r, 11),
-                        N(r, 12),
-                        T(r, 13)
+                        Text(r, 8) is null ? null : Enum.Parse<LaborPriceMode>(Text(r, 8)!),
+                        Long(r, 9) is { } minutes ? checked((int)minutes) : null,
+                        Long(r, 10),
+                        Long(r, 11),
+                        Long(r, 12),
+                        Text(r, 13)
                     )
                 );
             }
@@ -472,7 +472,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                         r.GetString(1),
                         r.GetInt64(2),
                         DateTimeOffset.Parse(r.GetString(3)),
-                        T(r, 4)
+                        Text(r, 4)
                     )
                 );
             }
@@ -490,7 +490,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
         {
             if (c.ExecuteScalar() is string payload)
             {
-                quote = JsonSerializer.Deserialize<CheckoutQuote>(payload, Json);
+                quote = JsonSerializer.Deserialize<CheckoutQuote>(payload, JsonOptions);
             }
         }
 
@@ -544,7 +544,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
             _ = LineTotal(l);
         }
 
-        var c = BuildQuote(draft, new(false, false, false, 0.05m, 0));
+        var quote = BuildQuote(draft, new(false, false, false, 0.05m, 0));
         using var db = OpenV02();
         using var tx = db.BeginTransaction();
         // If the vehicle now has a different current owner, an existing order can still be saved
@@ -587,16 +587,16 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                 ("$number", draft.Number),
                 ("$customer", draft.CustomerId),
                 ("$vehicle", draft.VehicleId),
-                ("$date", DS(draft.OrderDate)),
-                ("$subtotal", c.SubtotalMinor),
-                ("$total", c.TotalMinor),
+                ("$date", FormatDate(draft.OrderDate)),
+                ("$subtotal", quote.SubtotalMinor),
+                ("$total", quote.TotalMinor),
                 ("$discount", draft.OrderDiscountMinor),
                 ("$diagnosis", draft.Diagnosis),
                 ("$repair", draft.RepairDescription),
-                ("$expires", DS(draft.EstimateExpiresOn)),
+                ("$expires", FormatDate(draft.EstimateExpiresOn)),
                 ("$signature", draft.SignatureLabel),
                 ("$notice", draft.AdditionalWorkNotice),
-                ("$delivery", DS(draft.PromisedDeliveryOn))
+                ("$delivery", FormatDate(draft.PromisedDeliveryOn))
             );
             revision = 1;
         }
@@ -638,16 +638,16 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                 ("$number", draft.Number),
                 ("$customer", draft.CustomerId),
                 ("$vehicle", draft.VehicleId),
-                ("$date", DS(draft.OrderDate)),
-                ("$subtotal", c.SubtotalMinor),
-                ("$total", c.TotalMinor),
+                ("$date", FormatDate(draft.OrderDate)),
+                ("$subtotal", quote.SubtotalMinor),
+                ("$total", quote.TotalMinor),
                 ("$discount", draft.OrderDiscountMinor),
                 ("$diagnosis", draft.Diagnosis),
                 ("$repair", draft.RepairDescription),
-                ("$expires", DS(draft.EstimateExpiresOn)),
+                ("$expires", FormatDate(draft.EstimateExpiresOn)),
                 ("$signature", draft.SignatureLabel),
                 ("$notice", draft.AdditionalWorkNotice),
-                ("$delivery", DS(draft.PromisedDeliveryOn)),
+                ("$delivery", FormatDate(draft.PromisedDeliveryOn)),
                 ("$rev", revision),
                 ("$id", id)
             );
@@ -673,10 +673,10 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
 
         // This maps each addition id sent in the draft to its newly inserted id. An addition sent
         // without an id gets a row but cannot be referenced by any line.
-        var additions = new Dictionary<long, long>();
+        var additionIds = new Dictionary<long, long>();
         foreach (var a in draft.Additions)
         {
-            var addition = Insert(
+            var additionId = Insert(
                 db,
                 tx,
                 "INSERT INTO work_order_additions(work_order_id,title,reason,state,proposed_at) VALUES($id,$title,$reason,$state,$at)",
@@ -688,7 +688,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
             );
             if (a.Id is { } old)
             {
-                additions[old] = addition;
+                additionIds[old] = additionId;
             }
 
             if (a.Accepted)
@@ -698,7 +698,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                     tx,
                     "INSERT INTO customer_consents(work_order_id,addition_id,decision,method,customer_name,occurred_at) VALUES($id,$addition,'Accepted',$method,$name,$at)",
                     ("$id", id),
-                    ("$addition", addition),
+                    ("$addition", additionId),
                     ("$method", a.ConsentMethod ?? "記錄"),
                     ("$name", a.CustomerName ?? "未記錄"),
                     ("$at", (a.AcceptedAt ?? DateTimeOffset.UtcNow).ToString("O"))
@@ -710,7 +710,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
         {
             var l = draft.Lines[i];
             var additionId =
-                l.AdditionId is { } old && additions.TryGetValue(old, out var mapped)
+                l.AdditionId is { } old && additionIds.TryGetValue(old, out var mapped)
                     ? (long?)mapped
                     : null;
             // A line pointing at an addition that is not in this draft throws. The transaction is
@@ -772,8 +772,8 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
         var saved = draft with
         {
             Id = id,
-            Lines = draft.Lines.Select(l => l with { AdditionId = l.AdditionId is { } old && additions.TryGetValue(old, out var m) ? m : null }).ToArray(),
-            Additions = draft.Additions.Select(a => a with { Id = a.Id is { } old && additions.TryGetValue(old, out var m) ? m : null }).ToArray(),
+            Lines = draft.Lines.Select(l => l with { AdditionId = l.AdditionId is { } old && additionIds.TryGetValue(old, out var m) ? m : null }).ToArray(),
+            Additions = draft.Additions.Select(a => a with { Id = a.Id is { } old && additionIds.TryGetValue(old, out var m) ? m : null }).ToArray(),
         };
         // The quote is taken again from the saved ids, because Approved matches lines to additions
         // by id and the additions were just inserted with new ids.
@@ -794,10 +794,10 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
             "INSERT INTO estimates(work_order_id,version,issued_on,expires_on,customer_snapshot_json,model_json) VALUES($id,$version,$date,$expires,$customer,$model)",
             ("$id", id),
             ("$version", revision),
-            ("$date", DS(draft.OrderDate)),
-            ("$expires", DS(draft.EstimateExpiresOn)),
+            ("$date", FormatDate(draft.OrderDate)),
+            ("$expires", FormatDate(draft.EstimateExpiresOn)),
             ("$customer", JsonSerializer.Serialize(new { draft.CustomerId, draft.VehicleId })),
-            ("$model", JsonSerializer.Serialize(saved, Json))
+            ("$model", JsonSerializer.Serialize(saved, JsonOptions))
         );
         // The cached checkout quote is cleared. GetWorkOrderAsync then returns no LastQuote until
         // QuoteCheckoutAsync runs again.
@@ -965,7 +965,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                         ("$limit", (object?)query.PageSize),
                         (
                             "$offset",
-                            (object?)checked((query.Page - 1) * query.PageSize)
+                            checked((query.Page - 1) * query.PageSize)
                         ),
                     }
                 )
@@ -1058,7 +1058,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
             tx,
             "INSERT INTO app_settings(key,value_json) VALUES($key,$json) ON CONFLICT(key) DO UPDATE SET value_json=excluded.value_json",
             ("$key", $"v02-quote:{workOrderId}"),
-            ("$json", JsonSerializer.Serialize(quote, Json))
+            ("$json", JsonSerializer.Serialize(quote, JsonOptions))
         );
         tx.Commit();
         return quote;
@@ -1159,7 +1159,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
             vin;
         // The customer is the order's customer, not necessarily the vehicle's current owner.
         using (
-            var cC = Cmd(
+            var customerCommand = Cmd(
                 db,
                 null,
                 "SELECT c.name,c.address,v.plate,v.vin FROM customers c JOIN vehicles v ON v.id=$vehicle WHERE c.id=$customer",
@@ -1167,17 +1167,17 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                 ("$customer", order.Draft.CustomerId)
             )
         )
-        using (var rC = cC.ExecuteReader())
+        using (var customerReader = customerCommand.ExecuteReader())
         {
-            if (!rC.Read())
+            if (!customerReader.Read())
             {
                 throw new InvalidOperationException("車主資料不存在");
             }
 
-            customerName = rC.GetString(0);
-            customerAddress = T(rC, 1);
-            plate = rC.GetString(2);
-            vin = T(rC, 3);
+            customerName = customerReader.GetString(0);
+            customerAddress = Text(customerReader, 1);
+            plate = customerReader.GetString(2);
+            vin = Text(customerReader, 3);
         }
 
         // Only approved lines are printed, renumbered from 1. Printed numbers can therefore differ
@@ -1234,7 +1234,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
             ("$id", workOrderId),
             ("$kind", kind),
             ("$rev", order.Revision),
-            ("$json", JsonSerializer.Serialize(snapshot, Json)),
+            ("$json", JsonSerializer.Serialize(snapshot, JsonOptions)),
             ("$at", snapshot.CreatedAt.ToString("O")),
             (
                 "$taxrate",
@@ -1283,23 +1283,23 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
         using var db = OpenV02();
         using var tx = db.BeginTransaction();
         if (Scalar(db,tx,"SELECT count(*) FROM customers WHERE id=$id",("$id",newCustomerId)) != 1) throw new ArgumentException("找不到新車主");
-        long oldCustomer;
-        using (var c = Cmd(db,tx,"SELECT current_customer_id FROM vehicles WHERE id=$id",("$id",vehicleId))) oldCustomer = c.ExecuteScalar() is long v ? v : throw new ArgumentException("找不到車輛");
-        if (oldCustomer == newCustomerId) throw new ArgumentException("新舊車主相同");
+        long oldCustomerId;
+        using (var c = Cmd(db,tx,"SELECT current_customer_id FROM vehicles WHERE id=$id",("$id",vehicleId))) oldCustomerId = c.ExecuteScalar() is long v ? v : throw new ArgumentException("找不到車輛");
+        if (oldCustomerId == newCustomerId) throw new ArgumentException("新舊車主相同");
         // This is checked before any write so a backfilled period cannot start on or after the
         // transfer.
         if (effectiveOn <= new DateOnly(1900,1,1)) throw new ArgumentException("過戶日期須晚於 1900-01-01");
-        var start = DS(effectiveOn)!;
+        var start = FormatDate(effectiveOn)!;
         // If no open ownership period exists, one is backfilled for the current owner from a fixed
         // placeholder start. This is why effectiveOn must be later than that date.
         if (Scalar(db,tx,"SELECT count(*) FROM vehicle_ownerships WHERE vehicle_id=$id AND end_date IS NULL",("$id",vehicleId)) == 0)
-            Exec(db,tx,"INSERT INTO vehicle_ownerships(vehicle_id,customer_id,start_date,source_note) VALUES($vehicle,$customer,'1900-01-01','原車主起日待確認')",("$vehicle",vehicleId),("$customer",oldCustomer));
+            Exec(db,tx,"INSERT INTO vehicle_ownerships(vehicle_id,customer_id,start_date,source_note) VALUES($vehicle,$customer,'1900-01-01','原車主起日待確認')",("$vehicle",vehicleId),("$customer",oldCustomerId));
         // The new start must be after the open period's start. Otherwise the closed period would
         // end before it began.
         using (var c = Cmd(db,tx,"SELECT start_date FROM vehicle_ownerships WHERE vehicle_id=$id AND end_date IS NULL",("$id",vehicleId)))
-            if (c.ExecuteScalar() is string currentStart && D(currentStart) >= effectiveOn) throw new ArgumentException("過戶日期須晚於原車主起日");
+            if (c.ExecuteScalar() is string currentStart && ParseDate(currentStart) >= effectiveOn) throw new ArgumentException("過戶日期須晚於原車主起日");
         // The previous period ends the day before effectiveOn, so the periods do not overlap.
-        Exec(db,tx,"UPDATE vehicle_ownerships SET end_date=$end WHERE vehicle_id=$id AND end_date IS NULL",("$end",DS(effectiveOn.AddDays(-1))),("$id",vehicleId));
+        Exec(db,tx,"UPDATE vehicle_ownerships SET end_date=$end WHERE vehicle_id=$id AND end_date IS NULL",("$end",FormatDate(effectiveOn.AddDays(-1))),("$id",vehicleId));
         Exec(db,tx,"INSERT INTO vehicle_ownerships(vehicle_id,customer_id,start_date,source_note) VALUES($vehicle,$customer,$date,'店家手動過戶')",("$vehicle",vehicleId),("$customer",newCustomerId),("$date",start));
         Exec(db,tx,"UPDATE vehicles SET current_customer_id=$customer WHERE id=$id",("$customer",newCustomerId),("$id",vehicleId));
         tx.Commit();
@@ -1339,12 +1339,12 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                         r.GetInt64(0),
                         r.GetString(1),
                         Enum.Parse<WorkOrderStatus>(r.GetString(2)),
-                        D(r.GetString(3)),
+                        ParseDate(r.GetString(3)),
                         r.GetInt64(4),
                         r.GetInt64(5)
                     ),
                     r.GetString(6),
-                    DN(T(r, 7))
+                    ParseNullableDate(Text(r, 7))
                 )
             );
         }
@@ -1391,10 +1391,10 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
         // returned delivery date is that day.
         using var c = Cmd(db,null,
             "SELECT w.id,w.number,w.workflow_status,w.order_date,w.total_minor,coalesce(r.due_minor,w.total_minor),v.plate FROM work_orders w JOIN vehicles v ON v.id=w.vehicle_id LEFT JOIN receivables r ON r.work_order_id=w.id WHERE w.workflow_status='AwaitingCheckout' AND w.promised_delivery_on=$today ORDER BY w.id",
-            ("$today",DS(today)));
+            ("$today",FormatDate(today)));
         var rows = new List<WorkOrderListRow>();
         using var r = c.ExecuteReader();
-        while (r.Read()) rows.Add(new WorkOrderListRow(new WorkOrderSummary(r.GetInt64(0),r.GetString(1),Enum.Parse<WorkOrderStatus>(r.GetString(2)),D(r.GetString(3)),r.GetInt64(4),r.GetInt64(5)),r.GetString(6),today));
+        while (r.Read()) rows.Add(new WorkOrderListRow(new WorkOrderSummary(r.GetInt64(0),r.GetString(1),Enum.Parse<WorkOrderStatus>(r.GetString(2)),ParseDate(r.GetString(3)),r.GetInt64(4),r.GetInt64(5)),r.GetString(6),today));
         return Task.FromResult<IReadOnlyList<WorkOrderListRow>>(rows);
     }
     public Task<IReadOnlyList<long>> GetSuggestedPartIdsAsync(
@@ -1479,7 +1479,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
             "DELETE FROM service_parts WHERE service_id=$id",
             ("$id", serviceItemId)
         );
-        var line = 0;
+        var lineNo = 0;
         // Duplicates are dropped, keeping the first occurrence. line_no follows the order of the
         // remaining ids.
         foreach (var partId in partIds.Distinct())
@@ -1502,7 +1502,7 @@ public class SqliteV02Service : SqliteStorageService, IVelleTixV02Service
                 "INSERT INTO service_parts(service_id,part_id,line_no,qty_scaled,unit_price_minor,default_use) VALUES($service,$part,$line,1000,$price,1)",
                 ("$service", serviceItemId),
                 ("$part", partId),
-                ("$line", ++line),
+                ("$line", ++lineNo),
                 ("$price", price)
             );
         }
