@@ -550,8 +550,7 @@ public sealed partial class WorkspaceV02ViewModel : Observable
     /// </summary>
     public async Task SearchAsync()
     {
-        var page = await service.QuickFindVehiclesAsync(Query.Trim());
-        var rows = page.ToList();
+        var rows = (await service.QuickFindVehiclesAsync(Query.Trim())).ToList();
         if (rows.Count == 0 && !string.IsNullOrWhiteSpace(Query))
         {
             var people = await storage.SearchCustomersAsync(Query.Trim());
@@ -561,8 +560,8 @@ public sealed partial class WorkspaceV02ViewModel : Observable
                 foreach (var vehicle in owned)
                 {
                     if (rows.Count >= 20) break;
-                    var current = await service.GetVehicleHistoryAsync(vehicle.Id);
-                    if (current is not null && rows.All(v => v.VehicleId != vehicle.Id)) rows.Add(current.Vehicle);
+                    var history = await service.GetVehicleHistoryAsync(vehicle.Id);
+                    if (history is not null && rows.All(v => v.VehicleId != vehicle.Id)) rows.Add(history.Vehicle);
                 }
             }
         }
@@ -743,9 +742,9 @@ public sealed partial class WorkspaceV02ViewModel : Observable
             SelectedQuote = detail.LastQuote;
             PrintModel = null;
             CashQuote = InvoiceQuote = CardQuote = null;
-            var due = await service.GetReceivableAsync(detail.Id);
-            DueText = due is null ? "請先試算" : UiText.Money(due.DueMinor);
-            PaidText = due is null ? "尚無收款" : UiText.Money(due.PaidMinor);
+            var receivable = await service.GetReceivableAsync(detail.Id);
+            DueText = receivable is null ? "請先試算" : UiText.Money(receivable.DueMinor);
+            PaidText = receivable is null ? "尚無收款" : UiText.Money(receivable.PaidMinor);
         }
         finally { loading = false; }
         dirty = false;
@@ -810,9 +809,9 @@ public sealed partial class WorkspaceV02ViewModel : Observable
         CardQuote = await QuoteOrNull(IssueInvoice, true);
         SelectedQuote = await service.QuoteCheckoutAsync(id, Options(IssueInvoice, PaymentMethod == "刷卡"));
         CurrentOrder = await service.GetWorkOrderAsync(id);
-        var due = await service.GetReceivableAsync(id);
-        DueText = due is null ? "請先試算" : UiText.Money(due.DueMinor);
-        PaidText = due is null ? "尚無收款" : UiText.Money(due.PaidMinor);
+        var receivable = await service.GetReceivableAsync(id);
+        DueText = receivable is null ? "請先試算" : UiText.Money(receivable.DueMinor);
+        PaidText = receivable is null ? "尚無收款" : UiText.Money(receivable.PaidMinor);
         await RefreshHomeAsync();
         SelectedTab = 3;
 
@@ -828,7 +827,7 @@ public sealed partial class WorkspaceV02ViewModel : Observable
 
     /// <summary>
     /// Repeats the PayCommand predicate because this method is public. A payment is only recorded
-    /// against a ReadyToPay order whose current content has been saved and quoted.
+    /// against an AwaitingCheckout order whose current content has been saved and quoted.
     /// </summary>
     public async Task PayAsync()
     {
@@ -1074,10 +1073,10 @@ public sealed partial class WorkspaceV02ViewModel : Observable
         var history = await service.GetVehicleHistoryAsync(CurrentOrder.Draft.VehicleId);
         var vehicleRow = (await storage.GetVehiclesAsync(CurrentOrder.Draft.CustomerId)).FirstOrDefault(v => v.Id == CurrentOrder.Draft.VehicleId);
         var vehicle = history?.Vehicle;
-        var model = new PrintVehicleContext(vehicle is not null ? $"{vehicle.Make ?? "廠牌待確認"} ／ {vehicle.Model ?? "車型待確認"} ／ {vehicle.ModelYear?.ToString() ?? vehicle.RawYear ?? "年份待確認"}" : "廠牌／車型／年份待確認", vehicleRow?.OdometerKm is { } odo ? $"{odo:N0} km" : "里程待確認");
+        var vehicleContext = new PrintVehicleContext(vehicle is not null ? $"{vehicle.Make ?? "廠牌待確認"} ／ {vehicle.Model ?? "車型待確認"} ／ {vehicle.ModelYear?.ToString() ?? vehicle.RawYear ?? "年份待確認"}" : "廠牌／車型／年份待確認", vehicleRow?.OdometerKm is { } odo ? $"{odo:N0} km" : "里程待確認");
         // An empty DocumentHeader falls back to ShopName as the printed heading.
         PrintModel = PrintDocumentModel.Build(snapshot, DocumentHeader.Length > 0 ? DocumentHeader : ShopName,
-            ShopContact, CurrentOrder.Draft, Payments.ToArray(), PaidText, DueText, model, PrintOrientation, ShopAddress, ShopTaxId);
+            ShopContact, CurrentOrder.Draft, Payments.ToArray(), PaidText, DueText, vehicleContext, PrintOrientation, ShopAddress, ShopTaxId);
         SelectedTab = 4;
     }
 
