@@ -111,16 +111,16 @@ public sealed class CustomerVehicleImportProfile(string rulesPath) : IImportProf
                     var linked = existing != null && Scalar(existing, null,
                         "SELECT count(*) FROM import_source_links WHERE source_file=$f AND source_table=$t AND source_key=$k",
                         ("$f", file), ("$t", table), ("$k", row.ToString(CultureInfo.InvariantCulture))) > 0;
-                    bool OtherName() => existing != null && Scalar(existing, null, "SELECT count(*) FROM customers WHERE code=$code AND name<>$name", ("$code", code), ("$name", name)) > 0;
-                    long Vehicles() => existing == null ? 0 : Scalar(existing, null, "SELECT count(*) FROM vehicles WHERE plate_key=$key", ("$key", key));
+                    bool CodeHasOtherName() => existing != null && Scalar(existing, null, "SELECT count(*) FROM customers WHERE code=$code AND name<>$name", ("$code", code), ("$name", name)) > 0;
+                    long ExistingVehicleCount() => existing == null ? 0 : Scalar(existing, null, "SELECT count(*) FROM vehicles WHERE plate_key=$key", ("$key", key));
                     // Linked rows are judged too, so their codes, names and plates count as seen.
                     var reason = missingColumn ? "MissingColumn" : phase switch
                     {
-                        0 => code.Length == 0 || name.Length == 0 ? "MissingCustomerCodeOrName" : !namedCodes.Add(code) || OtherName() ? "DuplicateCustomerCode" : null,
+                        0 => code.Length == 0 || name.Length == 0 ? "MissingCustomerCodeOrName" : !namedCodes.Add(code) || CodeHasOtherName() ? "DuplicateCustomerCode" : null,
                         1 => name.Length == 0 ? "MissingName" : key.Length == 0 ? "MissingCustomerOrPlate"
-                            : plates.Contains(key) || Vehicles() > 0 ? "DuplicatePlate"
-                            : (customers.TryGetValue(code, out var seen) && seen != name) || OtherName() ? "DuplicateCustomerCode" : null,
-                        _ => (cars.GetValueOrDefault(key) + Vehicles()) switch { 0 => "UnlinkedPhone", > 1 => "AmbiguousPhoneLink", _ => null }
+                            : plates.Contains(key) || ExistingVehicleCount() > 0 ? "DuplicatePlate"
+                            : (customers.TryGetValue(code, out var seen) && seen != name) || CodeHasOtherName() ? "DuplicateCustomerCode" : null,
+                        _ => (cars.GetValueOrDefault(key) + ExistingVehicleCount()) switch { 0 => "UnlinkedPhone", > 1 => "AmbiguousPhoneLink", _ => null }
                     };
                     if (linked) reason = null;
                     if (reason == null && phase == 0) names[code] = customers[code] = name;

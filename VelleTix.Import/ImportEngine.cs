@@ -21,8 +21,7 @@ public sealed class ImportEngine
     {
         if (sourcePaths.Any(path => V02Files.Contains(Path.GetFileName(path))))
             return await _profiles["supercar-v02"].PreviewAsync(sourcePaths, targetPath, cancellationToken);
-        var text = await File.ReadAllTextAsync(_rulesPath, cancellationToken);
-        using var document = JsonDocument.Parse(text);
+        using var document = JsonDocument.Parse(await File.ReadAllTextAsync(_rulesPath, cancellationToken));
         var id = document.RootElement.GetProperty("profile").GetString();
         // The "profile" value in the rules file must equal a registered Id exactly.
         if (id is null || !_profiles.TryGetValue(id, out var profile)) throw new InvalidDataException("沒有對應的匯入 profile");
@@ -36,8 +35,7 @@ public sealed class ImportEngine
             if (baseRule is { Schemas.Count: > 0 })
             {
                 // Schema check only reads the table layout; no rows are enumerated here.
-                var fingerprint = new MdbLegacySource(basePath, null);
-                var tables = await fingerprint.GetTablesAsync(cancellationToken);
+                var tables = await new MdbLegacySource(basePath, null).GetTablesAsync(cancellationToken);
                 // The fingerprint must match one of the listed schemas, ignoring case. A mismatch
                 // throws the exception that SchemaMismatchAsync builds.
                 if (!baseRule.Schemas.Contains(SchemaFingerprint.Compute(tables), StringComparer.OrdinalIgnoreCase))

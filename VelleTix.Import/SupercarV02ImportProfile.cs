@@ -13,7 +13,7 @@ namespace VelleTix.Import;
 public sealed class SupercarV02ImportProfile : IImportProfile
 {
     public string Id => "supercar-v02";
-    private const string Version = "supercar-v02-1";
+    private const string RuleVersion = "supercar-v02-1";
     /// <summary>
     /// The phase number sets the import order, both in ResolveRelations and in CommitAsync. Lookups
     /// are filled only by earlier phases: INSURE, STAFF and SUPPLIAR (1–3) come before CUSTOMER
@@ -175,7 +175,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
         using var existing = File.Exists(targetPath) ? Open(targetPath, true) : null;
         var completed = existing != null && Scalar(existing, null,
             "SELECT count(*) FROM import_runs WHERE source_fingerprint=$fp AND rule_version=$version AND status='Completed'",
-            ("$fp", fingerprint), ("$version", Version)) > 0;
+            ("$fp", fingerprint), ("$version", RuleVersion)) > 0;
         // The staging database lives only in memory. On success it passes to the returned plan,
         // which then owns it. Here it is disposed only on failure.
         var stage = new SqliteConnection("Data Source=:memory:");
@@ -320,7 +320,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             // The final flag is true only when nothing is ready and at least one row was already
             // imported.
             return new ImportPlan(stage, targetPath, paths, fingerprint,
-                Version, Id, counts, issues, counts.Success == 0 && counts.Skipped > 0);
+                RuleVersion, Id, counts, issues, counts.Success == 0 && counts.Skipped > 0);
         }
         catch
         {
@@ -403,8 +403,8 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             long run;
             // The run row for the same fingerprint and rule version is reused. A repeat commit
             // adds to imported_count instead of starting a new run.
-            using (var c = Cmd(db, tx, "SELECT id FROM import_runs WHERE source_fingerprint=$fp AND rule_version=$v", ("$fp", plan.Fingerprint), ("$v", Version))) run = c.ExecuteScalar() as long? ?? 0;
-            if (run == 0) run = Insert(db, tx, "INSERT INTO import_runs(source_fingerprint,rule_version,status,scanned_count,imported_count,issue_count) VALUES($fp,$v,'Running',$scanned,0,$issues)", ("$fp", plan.Fingerprint), ("$v", Version), ("$scanned", plan.Counts.Success + plan.Counts.Pending + plan.Counts.Skipped), ("$issues", plan.Counts.Pending));
+            using (var c = Cmd(db, tx, "SELECT id FROM import_runs WHERE source_fingerprint=$fp AND rule_version=$v", ("$fp", plan.Fingerprint), ("$v", RuleVersion))) run = c.ExecuteScalar() as long? ?? 0;
+            if (run == 0) run = Insert(db, tx, "INSERT INTO import_runs(source_fingerprint,rule_version,status,scanned_count,imported_count,issue_count) VALUES($fp,$v,'Running',$scanned,0,$issues)", ("$fp", plan.Fingerprint), ("$v", RuleVersion), ("$scanned", plan.Counts.Success + plan.Counts.Pending + plan.Counts.Skipped), ("$issues", plan.Counts.Pending));
             var cars = new Dictionary<string, (long Vehicle, long Customer)>(StringComparer.OrdinalIgnoreCase);
             var orders = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
             var parts = new Dictionary<string, long>(StringComparer.OrdinalIgnoreCase);
@@ -418,16 +418,22 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var file = rows.GetString(0); var table = rows.GetString(1); var row = rows.GetInt64(2);
-                var current = row.ToString(CultureInfo.InvariantCulture);
+                var sourceKey = row.ToString(CultureInfo.InvariantCulture);
                 var r = JsonSerializer.Deserialize<Dictionary<string, string>>(rows.GetString(3))!;
                 var outcome = rows.GetString(4);
                 long? id = null; string entity = "";
-                using (var link = Cmd(db, tx, "SELECT target_entity,target_id FROM import_source_links WHERE source_file=$f AND source_table=$t AND source_key=$k", ("$f", file), ("$t", table), ("$k", current)))
-                using (var existing = link.ExecuteReader())
-                    if (existing.Read()) { entity = existing.GetString(0); id = existing.GetInt64(1); if (outcome != "Enrich") outcome = "Skipped"; }
+                using (var link = Cmd(db, tx, "SELECT target_entity,target_id FROM import_source_links WHERE source_file=$f AND source_table=$t AND source_key=$k", ("$f", file), ("$t", table), ("$k", sourceKey)))
+                using (var linked = link.ExecuteReader())
+                    if (linked.Read()) { entity = linked.GetString(0); id = linked.GetInt64(1); if (outcome != "Enrich") outcome = "Skipped"; }
                 // An Enrich row already has a link, so only the vehicle blanks are filled. No new
                 // link or record is written.
-                if(outcome=="Enrich"){var enriched=ImportRow(db,tx,table,r,cars,orders,parts,insurers);entity=enriched.Entity;id=enriched.Id;if(id==null){pending++;updates.Add((file,table,row,"Pending"));}else{imported++;updates.Add((file,table,row,"Imported"));}}
+                if(outcome=="Enrich")
+                {
+                    var enriched=ImportRow(db,tx,table,r,cars,orders,parts,insurers);
+                    entity=enriched.Entity;id=enriched.Id;
+                    if(id==null){pending++;updates.Add((file,table,row,"Pending"));}
+                    else{imported++;updates.Add((file,table,row,"Imported"));}
+                }
                 else
                 {
                     if (outcome == "Ready")
@@ -436,9 +442,9 @@ public sealed class SupercarV02ImportProfile : IImportProfile
                         entity = result.Entity; id = result.Id;
                         // A row that cannot be applied gets no link. It stays pending for review.
                         if (id == null) { pending++; updates.Add((file, table, row, "Pending")); continue; }
-                        Exec(db, tx, "INSERT INTO import_source_links(source_file,source_table,source_key,target_entity,target_id,first_run_id) VALUES($f,$t,$k,$e,$id,$run)", ("$f", file), ("$t", table), ("$k", current), ("$e", entity), ("$id", id.Value), ("$run", run));
+                        Exec(db, tx, "INSERT INTO import_source_links(source_file,source_table,source_key,target_entity,target_id,first_run_id) VALUES($f,$t,$k,$e,$id,$run)", ("$f", file), ("$t", table), ("$k", sourceKey), ("$e", entity), ("$id", id.Value), ("$run", run));
                         imported++;
-                        Exec(db, tx, "INSERT OR IGNORE INTO import_records(run_id,source_file,source_table,source_key,source_row,target_entity,target_id,approved_values_json) VALUES($run,$f,$t,$k,$r,$e,$id,$json)", ("$run", run), ("$f", file), ("$t", table), ("$k", current), ("$r", row), ("$e", entity), ("$id", id.Value), ("$json", rows.GetString(3)));
+                        Exec(db, tx, "INSERT OR IGNORE INTO import_records(run_id,source_file,source_table,source_key,source_row,target_entity,target_id,approved_values_json) VALUES($run,$f,$t,$k,$r,$e,$id,$json)", ("$run", run), ("$f", file), ("$t", table), ("$k", sourceKey), ("$r", row), ("$e", entity), ("$id", id.Value), ("$json", rows.GetString(3)));
                         updates.Add((file, table, row, "Imported"));
                     }
                     // A row linked by an earlier run is not written again. Its id is still loaded
@@ -472,13 +478,22 @@ public sealed class SupercarV02ImportProfile : IImportProfile
     /// For CUSTOMER the id is the vehicle id. The owning customer is read back from vehicles.
     /// </summary>
     private static void RegisterMap(string table, IReadOnlyDictionary<string, string> r, long id, Dictionary<string,(long,long)> cars, Dictionary<string,long> orders, Dictionary<string,long> parts, Dictionary<string,long> insurers, SqliteConnection db, SqliteTransaction tx)
-    { switch(table.ToUpperInvariant()){case "CUSTOMER":cars[Key(Plate(r))]=(id,Scalar(db,tx,"SELECT current_customer_id FROM vehicles WHERE id=$id",("$id",id)));break;case "RCARFIX":orders[F(r,"FIX_NO")]=id;break;case "PRERCARFIX":orders["PRE-"+F(r,"估價單號")]=id;break;case "ITEM":parts[F(r,"ItemNo")]=id;break;case "INSURE":insurers[F(r,"INSURENO")]=id;break;}}
+    {
+        switch(table.ToUpperInvariant())
+        {
+            case "CUSTOMER":cars[Key(Plate(r))]=(id,Scalar(db,tx,"SELECT current_customer_id FROM vehicles WHERE id=$id",("$id",id)));break;
+            case "RCARFIX":orders[F(r,"FIX_NO")]=id;break;
+            case "PRERCARFIX":orders["PRE-"+F(r,"估價單號")]=id;break;
+            case "ITEM":parts[F(r,"ItemNo")]=id;break;
+            case "INSURE":insurers[F(r,"INSURENO")]=id;break;
+        }
+    }
 
     /// <summary>
     /// An order from this plan, else one already in the target with that number, as the preview
     /// allows; 0 when neither has it.
     /// </summary>
-    private static long Order(SqliteConnection db, SqliteTransaction tx, Dictionary<string,long> orders, string number) =>
+    private static long FindOrderId(SqliteConnection db, SqliteTransaction tx, Dictionary<string,long> orders, string number) =>
         orders.TryGetValue(number, out var id) ? id : Scalar(db, tx, "SELECT id FROM work_orders WHERE number=$number", ("$number", number));
 
     private static (string Entity,long? Id) ImportRow(SqliteConnection db, SqliteTransaction tx, string table, IReadOnlyDictionary<string,string> r,
@@ -522,8 +537,8 @@ public sealed class SupercarV02ImportProfile : IImportProfile
                         ("$make",Db(F(r,"CARFACTOR2"))),("$model",Db(F(r,"CAR_STYLE"))),("$year",y==null?DBNull.Value:(object)int.Parse(y)),("$raw",Db(F(r,"CAR_YEAR"))),("$color",Db(F(r,"CAR_COLOR"))),("$vin",Db(vin)),("$id",vehicle));
                     cars[Key(plate)]=(vehicle,customer); return("vehicles",vehicle);
                 }
-                using (var c = Cmd(db, tx, "SELECT id,name FROM customers WHERE code=$code", ("$code", code))) using (var row = c.ExecuteReader())
-                    if (row.Read()) { if (!row.GetString(1).Equals(name, StringComparison.Ordinal)) return ("vehicles", null); customer = row.GetInt64(0); }
+                using (var c = Cmd(db, tx, "SELECT id,name FROM customers WHERE code=$code", ("$code", code))) using (var reader = c.ExecuteReader())
+                    if (reader.Read()) { if (!reader.GetString(1).Equals(name, StringComparison.Ordinal)) return ("vehicles", null); customer = reader.GetInt64(0); }
                 if (customer == 0) customer = Insert(db, tx, "INSERT INTO customers(code,name,address) VALUES($code,$name,$address)", ("$code", code), ("$name", name), ("$address", Db(F(r, "ADDR_H"))));
                 var phone = First(r, "PHONE", "ACT_PHONE");
                 if (phone.Length > 0 && Scalar(db, tx, "SELECT count(*) FROM customer_contacts WHERE customer_id=$id AND kind='Phone' AND value=$phone", ("$id", customer), ("$phone", phone)) == 0)
@@ -592,8 +607,8 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             case "RCARFIX":
             case "PRERCARFIX":
             {
-                var esti=table.Equals("PreRCarFix",StringComparison.OrdinalIgnoreCase);
-                var number = esti ? "PRE-"+F(r,"估價單號") : F(r, "FIX_NO");
+                var isEstimate=table.Equals("PreRCarFix",StringComparison.OrdinalIgnoreCase);
+                var number = isEstimate ? "PRE-"+F(r,"估價單號") : F(r, "FIX_NO");
                 var plate = Key(Plate(r));
                 // The vehicle must be known from a CUSTOMER row in this run or be in the target
                 // already, as the preview allows. A plate key held by two vehicles goes to review.
@@ -605,15 +620,15 @@ public sealed class SupercarV02ImportProfile : IImportProfile
                 }
                 if (Scalar(db, tx, "SELECT count(*) FROM work_orders WHERE number=$number", ("$number", number)) > 0) return ("work_orders", null);
                 // A missing date falls back to the fixed 1900-01-01.
-                var date = Date(esti ? F(r,"估價日期") : First(r, "DATE", "IN_DATE"))??"1900-01-01";
-                var total = esti ? (Money(F(r,"總計")) > 0 ? Money(F(r,"總計")) : Money(F(r,"估價金額")))
+                var date = Date(isEstimate ? F(r,"估價日期") : First(r, "DATE", "IN_DATE"))??"1900-01-01";
+                var total = isEstimate ? (Money(F(r,"總計")) > 0 ? Money(F(r,"總計")) : Money(F(r,"估價金額")))
                     : (Money(F(r, "REALTOTAL")) > 0 ? Money(F(r, "REALTOTAL")) : Money(F(r, "TOTAL")));
                 var id = Insert(db, tx, "INSERT INTO work_orders(number,customer_id,vehicle_id,status,workflow_status,order_date,plate_snapshot,total_minor,subtotal_minor,note) VALUES($number,$customer,$vehicle,$status,$workflow,$date,$plate,$total,$total,$note)",
-                    ("$number", number), ("$customer", ids.Customer), ("$vehicle", ids.Vehicle), ("$status", esti?"Estimate":"ImportReview"), ("$workflow", esti?"Estimate":"ImportReview"), ("$date", date), ("$plate", Plate(r)), ("$total", total), ("$note", esti?"匯入估價":"來源無施工明細（如未匯入明細）"));
+                    ("$number", number), ("$customer", ids.Customer), ("$vehicle", ids.Vehicle), ("$status", isEstimate?"Estimate":"ImportReview"), ("$workflow", isEstimate?"Estimate":"ImportReview"), ("$date", date), ("$plate", Plate(r)), ("$total", total), ("$note", isEstimate?"匯入估價":"來源無施工明細（如未匯入明細）"));
                 // Each order starts with its full total still due. Cust_Pay rows reduce that
                 // amount later.
                 Exec(db, tx, "INSERT INTO receivables(work_order_id,total_minor,paid_minor,due_minor,updated_at) VALUES($id,$total,0,$total,$at)", ("$id", id), ("$total", total), ("$at", DateTimeOffset.UtcNow.ToString("O")));
-                if(esti)Exec(db,tx,"INSERT INTO estimates(work_order_id,version,issued_on,customer_snapshot_json,model_json) VALUES($id,1,$date,$customer,$model)",
+                if(isEstimate)Exec(db,tx,"INSERT INTO estimates(work_order_id,version,issued_on,customer_snapshot_json,model_json) VALUES($id,1,$date,$customer,$model)",
                     ("$id",id),("$date",date),("$customer",JsonSerializer.Serialize(new{customer=ids.Customer,vehicle=ids.Vehicle})),("$model",JsonSerializer.Serialize(r)));
                 orders[number] = id;
                 return ("work_orders", id);
@@ -622,20 +637,20 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             case "SCARFIX":
             case "PRESCARFIX":
             {
-                var esti=table.Equals("PreSCarFix",StringComparison.OrdinalIgnoreCase);
-                var number = esti ? "PRE-"+F(r,"估價單號") : First(r, "Fix_No", "FIX_NO");
-                var order = Order(db, tx, orders, number); if (order == 0) return ("work_order_lines", null);
-                var name = esti?F(r,"零件名稱"):First(r, "ItemName", "FixItemName"); if (name.Length == 0) name = "來源未命名項目";
-                var itemCode = esti?F(r,"零件代號"):First(r,"ItemNo","FixItemNo");
-                var category = esti?"Part":(table.Equals("FIXRPT",StringComparison.OrdinalIgnoreCase)&&F(r,"FixItemName").Length>0?"Labor":"Part");
-                var qty = Qty(esti?F(r,"數量"):First(r,"Quantity","FixQuantity")); var price = Money(esti?F(r,"單價"):First(r,"Sale","FixSale"));
+                var isEstimate=table.Equals("PreSCarFix",StringComparison.OrdinalIgnoreCase);
+                var number = isEstimate ? "PRE-"+F(r,"估價單號") : First(r, "Fix_No", "FIX_NO");
+                var order = FindOrderId(db, tx, orders, number); if (order == 0) return ("work_order_lines", null);
+                var name = isEstimate?F(r,"零件名稱"):First(r, "ItemName", "FixItemName"); if (name.Length == 0) name = "來源未命名項目";
+                var itemCode = isEstimate?F(r,"零件代號"):First(r,"ItemNo","FixItemNo");
+                var category = isEstimate?"Part":(table.Equals("FIXRPT",StringComparison.OrdinalIgnoreCase)&&F(r,"FixItemName").Length>0?"Labor":"Part");
+                var qty = Qty(isEstimate?F(r,"數量"):First(r,"Quantity","FixQuantity")); var price = Money(isEstimate?F(r,"單價"):First(r,"Sale","FixSale"));
                 // With no source total, the line total is qty × price / 1000. For example, 1500 ×
                 // 2000 gives 3000.
-                var total = Money(esti?First(r,"總計","小計"):First(r,"Total","FixTotal")); if(total==0)total=(long)decimal.Round((decimal)qty*price/1000m,0,MidpointRounding.AwayFromZero);
+                var total = Money(isEstimate?First(r,"總計","小計"):First(r,"Total","FixTotal")); if(total==0)total=(long)decimal.Round((decimal)qty*price/1000m,0,MidpointRounding.AwayFromZero);
                 // Line numbers continue after the highest one already on the order.
                 var lineNo = Scalar(db, tx, "SELECT coalesce(max(line_no),0)+1 FROM work_order_lines WHERE work_order_id=$id", ("$id", order));
                 var id = Insert(db, tx, "INSERT INTO work_order_lines(work_order_id,line_no,kind,line_category,code_snapshot,name_snapshot,unit,qty_scaled,unit_price_minor,discount_minor,total_minor) VALUES($order,$no,$kind,$cat,$code,$name,$unit,$qty,$price,0,$total)",
-                    ("$order", order), ("$no", lineNo), ("$kind", category=="Part"?"Part":"Labor"), ("$cat", category), ("$code", Db(itemCode)), ("$name", name), ("$unit", Db(esti?F(r,"單位"):First(r,"Unit","FixUnit"))), ("$qty", qty), ("$price", price), ("$total", total));
+                    ("$order", order), ("$no", lineNo), ("$kind", category=="Part"?"Part":"Labor"), ("$cat", category), ("$code", Db(itemCode)), ("$name", name), ("$unit", Db(isEstimate?F(r,"單位"):First(r,"Unit","FixUnit"))), ("$qty", qty), ("$price", price), ("$total", total));
                 // The first line clears the placeholder note set when the order was created.
                 Exec(db, tx, "UPDATE work_orders SET note=NULL WHERE id=$id", ("$id", order));
                 return ("work_order_lines", id);
@@ -643,7 +658,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             case "CUST_PAY":
             {
                 var number = F(r, "Fix_No");
-                var order = Order(db, tx, orders, number); if (order == 0) return ("payments", null);
+                var order = FindOrderId(db, tx, orders, number); if (order == 0) return ("payments", null);
                 var total = Scalar(db, tx, "SELECT total_minor FROM receivables WHERE work_order_id=$id", ("$id", order));
                 var paid = Scalar(db, tx, "SELECT paid_minor FROM receivables WHERE work_order_id=$id", ("$id", order));
                 var amount = Money(F(r, "Total")); if (amount == 0) amount = Money(F(r, "Cash"));
@@ -665,7 +680,7 @@ public sealed class SupercarV02ImportProfile : IImportProfile
             case "CUSTNOTPAY":
             {
                 var number = F(r, "Fix_No");
-                var order = Order(db, tx, orders, number); if (order == 0) return ("receivables", null);
+                var order = FindOrderId(db, tx, orders, number); if (order == 0) return ("receivables", null);
                 var notPays = Money(F(r, "NotPays"));
                 var due = Scalar(db, tx, "SELECT due_minor FROM receivables WHERE work_order_id=$id", ("$id", order));
                 // Nothing is written for CUSTNOTPAY. The row only links to the order when NotPays
