@@ -1,6 +1,5 @@
 using System.Globalization;
 using VelleTix.App.Presentation;
-using VelleTix.Core;
 using VelleTix.Import;
 using System.IO;
 using System.Windows;

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Windows.Data;
 using VelleTix.App.Presentation;
 using VelleTix.Core;
-using VelleTix.Import;
 
 namespace VelleTix.App;
 

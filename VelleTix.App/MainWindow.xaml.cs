@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using System.Printing;
-using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
 using VelleTix.App.Presentation;
 using VelleTix.App.Printing;
 using VelleTix.Core;
@@ -93,7 +91,7 @@ public partial class MainWindow : Window
         await viewModel.GuardAsync(viewModel.InitializeAsync);
         viewModel.Message = "客戶、車輛、目錄與店家設定已重新讀取。";
     }
-    private async System.Threading.Tasks.Task Preview(string kind)
+    private async Task Preview(string kind)
     {
         viewModel.PrintKind = kind;
         await viewModel.PrintCommand.ExecuteAsync();
@@ -146,7 +144,7 @@ public partial class MainWindow : Window
         if (SuggestedPartsGrid.SelectedItem is not CatalogRow row) { viewModel.Message = "請先選取搭配零件"; return; }
         // GuardAsync takes a task-returning delegate, so this synchronous work returns a completed
         // task.
-        await viewModel.GuardAsync(() => { viewModel.AddCatalogRow(row); viewModel.SelectedTab = 2; return System.Threading.Tasks.Task.CompletedTask; });
+        await viewModel.GuardAsync(() => { viewModel.AddCatalogRow(row); viewModel.SelectedTab = 2; return Task.CompletedTask; });
     }
     private async void SaveSuggestedParts_Click(object sender, RoutedEventArgs e)
     {
