@@ -3,7 +3,7 @@ namespace VelleTix.Import;
 public static class SchemaFingerprintCatalog
 {
   public static IReadOnlyList<SchemaVariant> Load(string schemaDirectory)
-{
+  {
     using var index = JsonDocument.Parse(File.ReadAllText(Path.Combine(schemaDirectory,"index.json")));
     var variants=new List<SchemaVariant>();
     foreach(var file in index.RootElement.GetProperty("schema_files").EnumerateArray())
@@ -20,7 +20,7 @@ public static class SchemaFingerprintCatalog
       }
     }
     return variants;
-}
+  }
   /// <summary>
   /// Compares only the file-name part of SourceFile, ignoring case; fingerprints must match
   /// exactly. May return several variants or none.
