@@ -501,11 +501,28 @@ public sealed class SupercarV02ImportProfile : IImportProfile
     {
         switch (table.ToUpperInvariant())
         {
-            case "INSURE":{var code=F(r,"INSURENO");var name=First(r,"INSURE","INSU");if(code.Length==0||name.Length==0)return("insurers",null);var id=Insert(db,tx,"INSERT INTO insurers(code,name,phone,address) VALUES($code,$name,$phone,$address) ON CONFLICT(code) DO UPDATE SET name=excluded.name RETURNING id",("$code",code),("$name",name),("$phone",Db(F(r,"PHONE"))),("$address",Db(F(r,"ADDRESS"))));insurers[code]=id;return("insurers",id);}
+            case "INSURE":{
+                var code=F(r,"INSURENO");
+                var name=First(r,"INSURE","INSU");
+                if(code.Length==0||name.Length==0)return("insurers",null);
+                var id=Insert(db,tx,"INSERT INTO insurers(code,name,phone,address) VALUES($code,$name,$phone,$address) ON CONFLICT(code) DO UPDATE SET name=excluded.name RETURNING id",("$code",code),("$name",name),("$phone",Db(F(r,"PHONE"))),("$address",Db(F(r,"ADDRESS"))));
+                insurers[code]=id;
+                return("insurers",id);
+            }
             // A blank STAFFNO is stored as NULL. In SQLite, NULL never conflicts with a unique
             // key, so such rows always insert.
-            case "STAFF":{var name=F(r,"NAME");if(name.Length==0)return("staff",null);var id=Insert(db,tx,"INSERT INTO staff(source_code,name,role) VALUES($code,$name,$role) ON CONFLICT(source_code) DO UPDATE SET name=excluded.name,role=excluded.role RETURNING id",("$code",Db(F(r,"STAFFNO"))),("$name",name),("$role",Db(First(r,"TITLE","DEPART"))));return("staff",id);}
-            case "SUPPLIAR":{var name=F(r,"SUPPLIAR");if(name.Length==0)return("vendors",null);var id=Insert(db,tx,"INSERT INTO vendors(code,name,phone,note) VALUES($code,$name,$phone,$note) ON CONFLICT(code) DO UPDATE SET name=excluded.name RETURNING id",("$code",Db(First(r,"SUPPNO","SUPP"))),("$name",name),("$phone",Db(F(r,"PHONE1"))),("$note",Db(F(r,"NOTE"))));return("vendors",id);}
+            case "STAFF":{
+                var name=F(r,"NAME");
+                if(name.Length==0)return("staff",null);
+                var id=Insert(db,tx,"INSERT INTO staff(source_code,name,role) VALUES($code,$name,$role) ON CONFLICT(source_code) DO UPDATE SET name=excluded.name,role=excluded.role RETURNING id",("$code",Db(F(r,"STAFFNO"))),("$name",name),("$role",Db(First(r,"TITLE","DEPART"))));
+                return("staff",id);
+            }
+            case "SUPPLIAR":{
+                var name=F(r,"SUPPLIAR");
+                if(name.Length==0)return("vendors",null);
+                var id=Insert(db,tx,"INSERT INTO vendors(code,name,phone,note) VALUES($code,$name,$phone,$note) ON CONFLICT(code) DO UPDATE SET name=excluded.name RETURNING id",("$code",Db(First(r,"SUPPNO","SUPP"))),("$name",name),("$phone",Db(F(r,"PHONE1"))),("$note",Db(F(r,"NOTE"))));
+                return("vendors",id);
+            }
             // The DBF- prefix keeps CUSTNAME codes apart from CUSTOMER codes. A code that already
             // exists goes to review.
             case "CUSTNAME":{
